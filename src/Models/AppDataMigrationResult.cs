@@ -1,0 +1,10 @@
+using System.Runtime.CompilerServices;
+
+namespace CPanCleaner.Models;
+
+/// <summary>
+/// Nullable, so an unmeasured change is not reported as zero.
+/// </summary>
+public sealed record AppDataMigrationResult(
+    string Message,
+    long? SourceFreeChange);

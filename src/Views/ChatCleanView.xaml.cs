@@ -1,0 +1,12 @@
+namespace CPanCleaner.Views;
+
+public partial class ChatCleanView : System.Windows.Controls.UserControl
+{
+    /// <summary>
+    /// Code-behind only loads the XAML. No logic lives here.
+    /// </summary>
+    public ChatCleanView()
+    {
+        InitializeComponent();
+    }
+}

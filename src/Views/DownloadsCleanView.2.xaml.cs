@@ -1,0 +1,17 @@
+using System.Windows;
+using System.Windows.Controls;
+using CPanCleaner.Services;
+using CPanCleaner.ViewModels;
+
+namespace CPanCleaner.Views;
+
+public partial class DownloadsCleanView : UserControl
+{
+    /// <summary>
+    /// Calls only InitializeComponent; the page is driven by its XAML and bound view model.
+    /// </summary>
+    public DownloadsCleanView()
+    {
+        InitializeComponent();
+    }
+}

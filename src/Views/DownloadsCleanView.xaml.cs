@@ -1,0 +1,12 @@
+namespace CPanCleaner.Views;
+
+public partial class DownloadsCleanView : System.Windows.Controls.UserControl
+{
+    /// <summary>
+    /// Code-behind only loads the XAML. No logic lives here.
+    /// </summary>
+    public DownloadsCleanView()
+    {
+        InitializeComponent();
+    }
+}

@@ -1,0 +1,16 @@
+using System.Windows;
+using System.Windows.Controls;
+using CPanCleaner.Models;
+
+namespace CPanCleaner.Views;
+
+public partial class HomeCleanView : UserControl
+{
+    /// <summary>
+    /// Calls only InitializeComponent; the page is driven by its XAML and bound view model.
+    /// </summary>
+    public HomeCleanView()
+    {
+        InitializeComponent();
+    }
+}

@@ -1,0 +1,15 @@
+using System.Windows.Controls;
+using System.Windows;
+
+namespace CPanCleaner.Views;
+
+public partial class RiskAnalysisView : UserControl
+{
+    /// <summary>
+    /// Layout and behaviour come entirely from the XAML loaded here.
+    /// </summary>
+    public RiskAnalysisView()
+    {
+        InitializeComponent();
+    }
+}

@@ -1,0 +1,18 @@
+using System.Windows;
+using System.Windows.Controls;
+using CPanCleaner.Models;
+using CPanCleaner.Services;
+using CPanCleaner.ViewModels;
+
+namespace CPanCleaner.Views;
+
+public partial class WeChatCleanView : UserControl
+{
+    /// <summary>
+    /// Calls only InitializeComponent; the page is driven by its XAML and bound view model.
+    /// </summary>
+    public WeChatCleanView()
+    {
+        InitializeComponent();
+    }
+}
