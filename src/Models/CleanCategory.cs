@@ -34,12 +34,3 @@ public sealed class CleanCategory
     /// </summary>
     public bool VisibleWhenNotPresent { get; set; } = true;
 }
-
-public sealed class CleanExclusionSettings
-{
-    public List<string> ExcludedPaths { get; set; } = [];
-    /// <summary>
-    /// Same default as CleanExecuteContext.TransferRootPath; keep them in step.
-    /// </summary>
-    public string TransferRootPath { get; set; } = "D:\\清理转移区";
-}

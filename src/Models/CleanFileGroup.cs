@@ -100,10 +100,10 @@ public sealed class CleanFileGroup : System.ComponentModel.INotifyPropertyChange
 
             return SuggestAction switch
             {
-                CleanSuggestAction.Delete => "建议清理",
-                CleanSuggestAction.Inspect => "建议检查",
-                CleanSuggestAction.Migrate => "建议迁移",
-                CleanSuggestAction.Skip => "谨慎处理",
+                CleanSuggestAction.建议清理 => "建议清理",
+                CleanSuggestAction.建议检查 => "建议检查",
+                CleanSuggestAction.建议迁移 => "建议迁移",
+                CleanSuggestAction.谨慎处理 => "谨慎处理",
                 _ => "不建议自动处理"
             };
         }

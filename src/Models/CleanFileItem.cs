@@ -117,17 +117,17 @@ public sealed class CleanFileItem : INotifyPropertyChanged
     public string RiskTagText =>
         IsSystemProtected
             ? "不建议自动处理"
-            : NeedConfirm || RiskLevel is CleanRiskLevel.NeedReview or CleanRiskLevel.AskConfirm
+            : NeedConfirm || RiskLevel is CleanRiskLevel.Medium
                 ? "需确认"
                 : RiskLevel == CleanRiskLevel.Low ? "低风险" : "安全";
 
     public string SuggestActionText =>
         SuggestAction switch
         {
-            CleanSuggestAction.SafeClean => "建议清理",
-            CleanSuggestAction.CheckFirst => "建议检查",
-            CleanSuggestAction.MoveInsteadOfDelete => "建议迁移",
-            CleanSuggestAction.Caution => "谨慎处理",
+            CleanSuggestAction.建议清理 => "建议清理",
+            CleanSuggestAction.建议检查 => "建议检查",
+            CleanSuggestAction.建议迁移 => "建议迁移",
+            CleanSuggestAction.谨慎处理 => "谨慎处理",
             _ => "不建议自动处理"
         };
 

@@ -70,7 +70,7 @@ public sealed class SafeDeleteService
 
         // An item needs confirmation if it is flagged explicitly or rated Medium or above.
         var needConfirm = cleanable
-            .Where(item => item.NeedConfirm || item.RiskLevel is CleanRiskLevel.Medium or CleanRiskLevel.High or CleanRiskLevel.VeryHigh)
+            .Where(item => item.NeedConfirm || item.RiskLevel is CleanRiskLevel.Medium or CleanRiskLevel.High)
             .ToList();
 
         // MessageBox must run on the UI thread, so it is marshalled through the dispatcher; this

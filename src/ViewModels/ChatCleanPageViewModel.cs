@@ -19,7 +19,7 @@ public sealed class ChatCleanPageViewModel : INotifyPropertyChanged
     private readonly RelayCommand _scanCommand;
     private readonly RelayCommand _cleanCommand;
 
-    private PageWorkStatus _pageStatus = PageWorkStatus.Idle;
+    private PageWorkStatus _pageStatus = PageWorkStatus.NotScanned;
     private bool _isScanning;
     private bool _isCleaning;
     private long _totalFoundSize;
@@ -162,7 +162,7 @@ public sealed class ChatCleanPageViewModel : INotifyPropertyChanged
             ? $"微信占用 {DiskScannerService.FormatSize(WeChatGroups.Sum(group => group.TotalSizeBytes))}"
             : $"QQ占用 {DiskScannerService.FormatSize(QQGroups.Sum(group => group.TotalSizeBytes))}";
 
-    public string ScanButtonText => PageStatus == PageWorkStatus.Idle ? "扫描聊天文件" : "重新扫描";
+    public string ScanButtonText => PageStatus == PageWorkStatus.NotScanned ? "扫描聊天文件" : "重新扫描";
 
     private async Task ScanAsync()
     {

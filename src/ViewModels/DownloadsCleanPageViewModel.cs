@@ -171,7 +171,7 @@ public sealed class DownloadsCleanPageViewModel : INotifyPropertyChanged
     /// <summary>
     /// PageStatus does not raise this, so it is raised when a scan finishes.
     /// </summary>
-    public string ScanButtonText => PageStatus == PageWorkStatus.Idle ? "扫描下载目录" : "重新扫描";
+    public string ScanButtonText => PageStatus == PageWorkStatus.NotScanned ? "扫描下载目录" : "重新扫描";
 
     public string SelectedCategory
     {

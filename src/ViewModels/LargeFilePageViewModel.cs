@@ -174,7 +174,7 @@ public sealed class LargeFilePageViewModel : INotifyPropertyChanged
     /// PageStatus does not raise this, so ScanAsync raises it in its finally block.
     /// </summary>
     public string ScanButtonText =>
-        PageStatus != PageWorkStatus.Idle
+        PageStatus != PageWorkStatus.NotScanned
             ? "重新扫描"
             : "扫描大文件";
 

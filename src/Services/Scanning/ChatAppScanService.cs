@@ -59,8 +59,7 @@ public sealed class ChatAppScanService : CleanScanServiceBase
                     return item;
                 },
                 warnings,
-                cancellationToken,
-                countOnlyDestinationAdvised: true);
+                cancellationToken);
 
             // Paths resolved for one key may overlap, so items are deduplicated by full path,
             // ignoring case, and the first is kept. The same file can still appear in another
@@ -72,7 +71,7 @@ public sealed class ChatAppScanService : CleanScanServiceBase
                 definition.RiskLevel,
                 definition.SuggestAction,
                 items.DistinctBy(item => item.FullPath, StringComparer.OrdinalIgnoreCase),
-                defaultCollapsed: true
+                expanded: false
             );
         }
     }

@@ -45,7 +45,7 @@ public sealed class DownloadsInstallPackageScanService : CleanScanServiceBase
                     var category = group.Key;
                     // Only the 隐私提醒 group can hold privacy-related items, so only that group
                     // becomes 敏感.
-                    var riskLevel = group.Any(item => item.IsPrivacyRelated) ? CleanRiskLevel.敏感 : CleanRiskLevel.谨慎;
+                    var riskLevel = group.Any(item => item.IsPrivacyRelated) ? CleanRiskLevel.High : CleanRiskLevel.Medium;
                     var suggestAction = ResolveSuggestAction(category);
                     return CreateGroup(category, "下载与安装包", category, riskLevel, suggestAction, group.OrderByDescending(item => item.SizeBytes), true);
                 })
@@ -80,7 +80,7 @@ public sealed class DownloadsInstallPackageScanService : CleanScanServiceBase
             file => BuildItem(file, sourceApp, allowTempAutoSelect, desktopOnlyPackages),
             warnings,
             cancellationToken,
-            includeDirectories: true);
+            recursive: true);
     }
 
     private CleanFileItem BuildItem(FileInfo file, string sourceApp, bool allowTempAutoSelect, bool forceManual)
@@ -130,7 +130,7 @@ public sealed class DownloadsInstallPackageScanService : CleanScanServiceBase
             ScanStatus = ScanStatus.Completed,
             ScanDisplayText = DiskScannerService.FormatSize(file.Length),
             LastModifiedTime = file.LastWriteTime,
-            RiskLevel = sensitive ? CleanRiskLevel.敏感 : isTemp ? CleanRiskLevel.低 : CleanRiskLevel.谨慎,
+            RiskLevel = sensitive ? CleanRiskLevel.High : isTemp ? CleanRiskLevel.Low : CleanRiskLevel.Medium,
             RiskMessage = message,
             SuggestAction = suggestAction,
             CanAutoClean = canAutoClean,

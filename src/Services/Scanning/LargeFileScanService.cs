@@ -89,10 +89,9 @@ public sealed class LargeFileScanService : CleanScanServiceBase
                     group.Key,
                     "大文件专清",
                     group.Key,
-                    riskLevel: group.Any(item => item.IsSystemProtected) ? CleanRiskLevel.Critical : group.Any(item => item.TypeIs("软件目录")) ? CleanRiskLevel.High : group.Any(item => item.RiskLevel == CleanRiskLevel.Medium) ? CleanRiskLevel.High : CleanRiskLevel.Medium,
+                    riskLevel: group.Any(item => item.IsSystemProtected) ? CleanRiskLevel.High : group.Any(item => item.TypeIs("软件目录")) ? CleanRiskLevel.High : group.Any(item => item.RiskLevel == CleanRiskLevel.Medium) ? CleanRiskLevel.High : CleanRiskLevel.Medium,
                     suggestAction: group.Any(item => item.TypeIs("软件目录")) ? CleanSuggestAction.建议迁移 : group.Any(item => item.IsSystemProtected) ? CleanSuggestAction.不建议删除 : group.Any(item => item.SuggestAction == CleanSuggestAction.建议检查) ? CleanSuggestAction.建议检查 : CleanSuggestAction.建议迁移,
-                    items: group.OrderByDescending(item => item.SizeBytes),
-                    defaultSelect: true))
+                    items: group.OrderByDescending(item => item.SizeBytes)))
                 .OrderByDescending(group => group.TotalSizeBytes)
                 .ToList();
         }, cancellationToken).ConfigureAwait(false);
@@ -114,7 +113,7 @@ public sealed class LargeFileScanService : CleanScanServiceBase
             yield break;
         }
 
-        foreach (var file in FileSafetyHelper.EnumerateFilesSafe(root, includeHidden: true))
+        foreach (var file in FileSafetyHelper.EnumerateFilesSafe(root))
         {
             cancellationToken.ThrowIfCancellationRequested();
             if (IsProtectedRoot(file))
@@ -317,7 +316,7 @@ public sealed class LargeFileScanService : CleanScanServiceBase
             LastModifiedTime = file.LastWriteTime,
             RiskLevel = inTemp ? CleanRiskLevel.Medium : inUserFiles ? CleanRiskLevel.High : CleanRiskLevel.Medium,
             RiskMessage = risk,
-            SuggestAction = inTemp ? CleanSuggestAction.建议处理 : inUserFiles ? CleanSuggestAction.建议检查 : CleanSuggestAction.建议迁移,
+            SuggestAction = inTemp ? CleanSuggestAction.建议清理 : inUserFiles ? CleanSuggestAction.建议检查 : CleanSuggestAction.建议迁移,
             CanAutoClean = inTemp,
             NeedConfirm = !inTemp,
             IsPrivacyRelated = false,

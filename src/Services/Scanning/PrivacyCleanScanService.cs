@@ -142,7 +142,7 @@ public sealed class PrivacyCleanScanService : CleanScanServiceBase
 
             // The group is anchored at the Recent folder, although it also holds thumbnail and
             // crash report items from other locations.
-            return CreateGroup("系统隐私痕迹", "隐私清理", recentPath, CleanRiskLevel.High, SuggestCheck, items.OrderByDescending(item => item.SizeBytes), defaultSelected: true);
+            return CreateGroup("系统隐私痕迹", "隐私清理", recentPath, CleanRiskLevel.High, SuggestCheck, items.OrderByDescending(item => item.SizeBytes));
         }, cancellationToken).ConfigureAwait(false);
     }
 

@@ -26,7 +26,7 @@ public sealed class SystemCleanPageViewModel : INotifyPropertyChanged
     private readonly Action<CleanHistoryRecord>? _historyCallback;
     private readonly RelayCommand _scanCommand;
     private readonly RelayCommand _cleanCommand;
-    private PageWorkStatus _pageStatus = PageWorkStatus.Idle;
+    private PageWorkStatus _pageStatus = PageWorkStatus.NotScanned;
     private bool _isScanning;
     private bool _isCleaning;
     private long _totalFoundSize;
@@ -169,7 +169,7 @@ public sealed class SystemCleanPageViewModel : INotifyPropertyChanged
     public int SelectedItemCount { get => _selectedItemCount; private set => SetField(ref _selectedItemCount, value); }
     public string StatusText { get => _statusText; private set => SetField(ref _statusText, value); }
     public string HeaderSummaryText { get => _headerSummaryText; private set => SetField(ref _headerSummaryText, value); }
-    public string ScanButtonText => PageStatus == PageWorkStatus.Idle ? "扫描清理项" : "重新扫描";
+    public string ScanButtonText => PageStatus == PageWorkStatus.NotScanned ? "扫描清理项" : "重新扫描";
 
     private async Task ScanAsync()
     {
