@@ -85,7 +85,8 @@ public partial class MainWindow : Window
             // 本地启动门禁失败不应阻止清理工具启动。
         }
 
-        await _viewModel.ScanCommand.ExecuteAsync(null);
+        await _viewModel.InitializeAsync();
+        await _viewModel.RescanCommand.ExecuteAsync(null);
     }
 
     private bool ConfirmDeepClean(System.Collections.Generic.IReadOnlyList<Models.CleanItem> highRiskItems)

@@ -244,7 +244,7 @@ public sealed class MainViewModel : INotifyPropertyChanged
     public DeepCleanActionsViewModel DeepCleanActionsViewModel => _deepCleanActionsViewModel;
     public ChatCleanPageViewModel ChatCleanPageViewModel => _chatCleanPageViewModel;
     public DownloadsCleanPageViewModel DownloadsPageViewModel => _downloadsPageViewModel;
-    public ICommand RescanCommand { get; }
+    public RelayCommand RescanCommand { get; }
     public ICommand SafeCleanCommand { get; }
     public ICommand DeepCleanCommand { get; }
     public ICommand RefreshAnalysisCommand { get; }
