@@ -296,7 +296,8 @@ public sealed class DownloadsCleanPageViewModel : INotifyPropertyChanged
                     RequireConfirmation = true,
                     SkipRecentModifiedHours = 24,
                     MoveToRecycleBinForUserFiles = true,
-                    MoveToTransferFolderForUserFiles = true
+                    MoveToTransferFolderForUserFiles = true,
+                    TransferRootPath = new CleanExclusionSettingsService(_log).Load().TransferRootPath
                 },
                 new Progress<CleanProgressInfo>(info =>
                 {

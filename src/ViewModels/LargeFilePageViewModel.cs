@@ -293,7 +293,8 @@ public sealed class LargeFilePageViewModel : INotifyPropertyChanged
                     RequireConfirmation = true,
                     SkipRecentModifiedHours = 24,
                     MoveToRecycleBinForUserFiles = true,
-                    MoveToTransferFolderForUserFiles = true
+                    MoveToTransferFolderForUserFiles = true,
+                    TransferRootPath = new CleanExclusionSettingsService(_log).Load().TransferRootPath
                 },
                 new Progress<CleanProgressInfo>(info =>
                 {
