@@ -33,6 +33,14 @@ public sealed class LargeFileItem : INotifyPropertyChanged
 
     public bool CanOpenLocation { get; set; }
 
+    public bool NeedConfirm { get; set; }
+
+    public bool IsSystemProtected { get; set; }
+
+    public bool IsUserFile { get; set; }
+
+    public bool IsFromDownloads { get; set; }
+
     public bool IsSelected
     {
         get => _isSelected;
