@@ -34,6 +34,11 @@ public sealed class VipLicenseState
     public string LastPayUrl { get; set; } = string.Empty;
 
     /// <summary>
+    /// Set only when the member server accepts the official account's passcode.
+    /// </summary>
+    public bool IsFollowUnlocked { get; set; }
+
+    /// <summary>
     /// Login status depends only on a non-blank token; expiry is not checked here.
     /// </summary>
     public bool IsLoggedIn => !string.IsNullOrWhiteSpace(Token);
