@@ -134,7 +134,7 @@ public sealed class AdService
     /// </summary>
     private async Task<HttpResponseMessage> PostAsync(VipLicenseState state, string endpoint, object payload, CancellationToken cancellationToken)
     {
-        using var request = new HttpRequestMessage(HttpMethod.Post, "https://license.demo-vendor.example" + endpoint);
+        using var request = new HttpRequestMessage(HttpMethod.Post, state.ApiBaseUrl.TrimEnd('/') + endpoint);
         request.Content = new StringContent(JsonSerializer.Serialize(payload, JsonOptions), Encoding.UTF8, "application/json");
         return await _http.SendAsync(request, cancellationToken);
     }
