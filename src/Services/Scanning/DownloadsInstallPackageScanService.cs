@@ -54,7 +54,7 @@ public sealed class DownloadsInstallPackageScanService : CleanScanServiceBase
         }, cancellationToken).ConfigureAwait(false);
     }
 
-    private IEnumerable<CleanFileItem> ScanDownloadFiles(string root, string sourceApp, bool allowTempAutoSelect, IProgress<ScanProgressInfo>? progress, CleanScanContext context, List<string> warnings, CancellationToken cancellationToken, bool desktopOnlyPackages = false)
+    internal IEnumerable<CleanFileItem> ScanDownloadFiles(string root, string sourceApp, bool allowTempAutoSelect, IProgress<ScanProgressInfo>? progress, CleanScanContext context, List<string> warnings, CancellationToken cancellationToken, bool desktopOnlyPackages = false)
     {
         // A missing root, or one that is a reparse point, yields no items and no warning.
         if (string.IsNullOrWhiteSpace(root) || !Directory.Exists(root) || FileSafetyHelper.IsReparsePoint(root))

@@ -97,7 +97,7 @@ public sealed class LargeFileScanService : CleanScanServiceBase
         }, cancellationToken).ConfigureAwait(false);
     }
 
-    private IEnumerable<CleanFileItem> ScanLargeFilesUnderRoot(string root, CleanScanContext context, List<string> warnings, CancellationToken cancellationToken)
+    internal IEnumerable<CleanFileItem> ScanLargeFilesUnderRoot(string root, CleanScanContext context, List<string> warnings, CancellationToken cancellationToken)
     {
         // GetFolderPath returns an empty string for a folder that does not exist, so empty roots
         // are skipped, as are roots that fail OnScanDrive.

@@ -43,7 +43,7 @@ public sealed class PrivacyCleanScanService : CleanScanServiceBase
         return groups.Where(group => group.Items.Count > 0).ToList();
     }
 
-    private async Task<CleanFileGroup> ScanBrowserProfileAsync(
+    internal async Task<CleanFileGroup> ScanBrowserProfileAsync(
         string browserName,
         string processName,
         string profilePath,
