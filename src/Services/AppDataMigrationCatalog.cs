@@ -70,8 +70,8 @@ internal static class AppDataMigrationCatalog
 
         if (parts.Any(part => part.StartsWith('.') || part.StartsWith('$')
             || part.StartsWith("OneDrive - ", StringComparison.OrdinalIgnoreCase)
-            || part.StartsWith("Solranex-AppData-", StringComparison.OrdinalIgnoreCase)
-            || part.Contains(".Solranex-", StringComparison.OrdinalIgnoreCase)
+            || part.StartsWith("Magua-AppData-", StringComparison.OrdinalIgnoreCase)
+            || part.Contains(".Magua-", StringComparison.OrdinalIgnoreCase)
             || PrivateFolders.Contains(part)))
             throw new IOException("请选择独立数据目录，云同步、凭据及搬迁记录目录受保护。");
         string roaming = Environment.GetFolderPath(Environment.SpecialFolder.ApplicationData);
