@@ -19,7 +19,7 @@ namespace CPanCleaner.Services;
 /// </summary>
 public sealed class AdService
 {
-    private const string AppCode = "solranex_c_cleaner";
+    internal const string AppCode = "solranex_c_cleaner";
     private const string PackageName = "com.solranex.c.cleaner.pc";
     /// <summary>
     /// Each request is cut off after 4 seconds and ends as an empty result.
@@ -164,7 +164,7 @@ public sealed class AdService
     /// A missing node or a wrong value type yields the fallback instead of throwing. The same holds
     /// for ReadLong and ReadBool.
     /// </summary>
-    private static string ReadString(JsonNode? node, string name, string fallback = "")
+    internal static string ReadString(JsonNode? node, string name, string fallback = "")
     {
         try
         {
@@ -188,7 +188,7 @@ public sealed class AdService
         }
     }
 
-    private static bool ReadBool(JsonNode? node, string name)
+    internal static bool ReadBool(JsonNode? node, string name)
     {
         try
         {

@@ -13,7 +13,6 @@ namespace CPanCleaner.Services;
 /// </summary>
 public sealed class ClientTelemetryService
 {
-    private const string AppCode = "solranex_c_cleaner";
     private readonly HttpClient _http = new() { Timeout = TimeSpan.FromSeconds(4) };
     private static readonly JsonSerializerOptions JsonOptions = new() { PropertyNamingPolicy = JsonNamingPolicy.CamelCase };
     private readonly LogService _log;
@@ -55,7 +54,7 @@ public sealed class ClientTelemetryService
 
             var payload = new
             {
-                appCode = AppCode,
+                appCode = AdService.AppCode,
                 eventName = eventName.Trim(),
                 appVersion = Assembly.GetExecutingAssembly().GetName().Version?.ToString() ?? "unknown",
                 machineFingerprint = state.MachineFingerprint,

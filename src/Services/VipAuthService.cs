@@ -4,6 +4,7 @@ using System.Text;
 using System.Text.Json;
 using System.Text.Json.Nodes;
 using CPanCleaner.Models;
+using static CPanCleaner.Services.AdService;
 
 namespace CPanCleaner.Services;
 
@@ -16,7 +17,6 @@ namespace CPanCleaner.Services;
 /// </summary>
 public sealed class VipAuthService
 {
-    private const string AppCode = "solranex_c_cleaner";
     private readonly HttpClient _http = new() { Timeout = TimeSpan.FromSeconds(10) };
     private static readonly JsonSerializerOptions JsonOptions = new() { PropertyNamingPolicy = JsonNamingPolicy.CamelCase };
     private readonly LogService _log;
@@ -209,30 +209,6 @@ public sealed class VipAuthService
         var success = response.IsSuccessStatusCode && ReadBool(root, "success");
         var message = UserFacingMessage.FromText(ReadString(root, "message"), success ? acceptedText : refusedText);
         return new ServerReply(success, message, success ? root?["data"] : null);
-    }
-
-    private static string ReadString(JsonNode? node, string name, string fallback = "")
-    {
-        try
-        {
-            return node?[name]?.GetValue<string>() ?? fallback;
-        }
-        catch
-        {
-            return fallback;
-        }
-    }
-
-    private static bool ReadBool(JsonNode? node, string name)
-    {
-        try
-        {
-            return node?[name]?.GetValue<bool>() ?? false;
-        }
-        catch
-        {
-            return false;
-        }
     }
 
     private sealed record ServerReply(bool Success, string Message, JsonNode? Data);
