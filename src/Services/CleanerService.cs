@@ -112,8 +112,8 @@ public sealed class CleanerService : ICleanerService
         {
             Run(item, result, "清空回收站失败", () =>
             {
-                var (_, count) = RecycleBinService.Query();
-                result.ReleasedBytes += RecycleBinService.Empty();
+                var (bytes, count) = RecycleBinService.Empty();
+                result.ReleasedBytes += bytes;
                 result.DeletedFileCount += (int)count;
                 result.Messages.Add("已清空回收站。");
             });

@@ -23,19 +23,18 @@ public static class RecycleBinService
     }
 
     /// <summary>
-    /// Empties the bin without asking, and returns the bytes that were in it. An already empty bin
-    /// is not an error.
+    /// Empties the bin without asking, and returns the bytes and items that were in it. An already
+    /// empty bin is not an error.
     /// </summary>
-    public static long Empty()
+    public static (long Bytes, long Items) Empty()
     {
-        var (bytes, items) = Query();
-        if (items == 0)
+        var content = Query();
+        if (content.Items > 0)
         {
-            return 0;
+            Marshal.ThrowExceptionForHR(SHEmptyRecycleBin(IntPtr.Zero, DriveRoot, SherbNoConfirmation | SherbNoProgressUi | SherbNoSound));
         }
 
-        Marshal.ThrowExceptionForHR(SHEmptyRecycleBin(IntPtr.Zero, DriveRoot, SherbNoConfirmation | SherbNoProgressUi | SherbNoSound));
-        return bytes;
+        return content;
     }
 
     [StructLayout(LayoutKind.Sequential)]
