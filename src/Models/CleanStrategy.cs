@@ -32,6 +32,10 @@ public sealed class CleanExecuteContext
     /// Optional; null when no check is supplied.
     /// </summary>
     internal Func<string, bool>? VerifyDuplicateTarget { get; set; }
+    /// <summary>
+    /// Files within these paths stay where they are.
+    /// </summary>
+    internal IReadOnlyList<string> ExcludedPaths { get; set; } = [];
 }
 
 /// <summary>

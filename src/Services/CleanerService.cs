@@ -36,6 +36,7 @@ public sealed class CleanerService : ICleanerService
     /// <summary>
     /// The whole-drive clean of the selected, allowed profile categories. A safe clean skips the
     /// high-risk ones; chat attachments count as approved, since MainViewModel confirmed them.
+    /// Files within the saved clean exclusion paths are left where they are.
     /// </summary>
     public Task<CleanExecuteResult> CleanAsync(IEnumerable<CleanItem> items, bool deep, IProgress<int> progress, CancellationToken cancellationToken)
     {
@@ -60,7 +61,8 @@ public sealed class CleanerService : ICleanerService
                 ModuleName = deep ? "DeepClean" : "SafeClean",
                 ApprovedChatTargets = TencentCleanPathHelper.GetApprovedChatTargets(targets, "WeChatClean")
                     .Concat(TencentCleanPathHelper.GetApprovedChatTargets(targets, "QQClean"))
-                    .ToHashSet(StringComparer.OrdinalIgnoreCase)
+                    .ToHashSet(StringComparer.OrdinalIgnoreCase),
+                ExcludedPaths = new CleanExclusionSettingsService(_log).Load().ExcludedPaths
             };
             var unique = targets.DistinctBy(item => item.TargetIdentity, StringComparer.OrdinalIgnoreCase).ToList();
             return Clean(unique, context, info => progress.Report(info.Percent), result, cancellationToken);
@@ -184,6 +186,12 @@ public sealed class CleanerService : ICleanerService
         if (!File.Exists(path))
         {
             AddIssue(result, CleanIssueKind.Skipped, name, path, "文件已不存在");
+            return;
+        }
+
+        if (context.ExcludedPaths.Any(excluded => FileSafetyHelper.IsWithin(path, excluded)))
+        {
+            AddIssue(result, CleanIssueKind.Skipped, name, path, "位于清理排除路径");
             return;
         }
 

@@ -203,8 +203,9 @@ public sealed class DiskScannerService
 
     /// <summary>
     /// The suffix test runs on the whole path, so "History" also matches any name ending in
-    /// History. Any name containing "cache" matches too, so thumbcache_256.db counts under
-    /// "thumbcache". Errors here are dropped without logging.
+    /// History. Only for a cache pattern does any name containing "cache" match too, so the
+    /// Explorer folder's thumbcache_256.db and iconcache_32.db count under "thumbcache" and under
+    /// no other pattern. Errors here are dropped without logging.
     /// </summary>
     private long EstimateKnownFiles(IEnumerable<string> roots, string extension)
     {
@@ -216,9 +217,9 @@ public sealed class DiskScannerService
             {
                 foreach (var file in FileSafetyHelper.EnumerateFilesSafe(root))
                 {
-                    // 直接扩展名匹配，或文件名包含 cache
+                    // 直接扩展名匹配，或缓存模式下文件名包含 cache
                     var hasMatchingExtension = file.EndsWith(extension, StringComparison.OrdinalIgnoreCase)
-                        || Path.GetFileName(file).Contains("cache", StringComparison.OrdinalIgnoreCase);
+                        || (extension.EndsWith("cache", StringComparison.OrdinalIgnoreCase) && Path.GetFileName(file).Contains("cache", StringComparison.OrdinalIgnoreCase));
                     if (hasMatchingExtension)
                     {
                         try

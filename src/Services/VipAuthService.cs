@@ -74,6 +74,10 @@ public sealed class VipAuthService
             state.Token = ReadString(reply.Data, "token");
             ApplyProfile(state, reply.Data);
         }
+        else
+        {
+            ClearMembership(state);
+        }
         return Finish(state, reply);
     }
 
@@ -97,6 +101,10 @@ public sealed class VipAuthService
         if (reply.Success)
         {
             ApplyProfile(state, reply.Data);
+        }
+        else
+        {
+            ClearMembership(state);
         }
         return Finish(state, reply);
     }
@@ -165,6 +173,15 @@ public sealed class VipAuthService
             : null;
         state.MemberLevel = ReadString(data, "memberLevel", "normal");
         state.LastVerifiedAt = DateTime.Now;
+    }
+
+    /// <summary>
+    /// A refused login or refresh leaves no membership the server did not confirm.
+    /// </summary>
+    private static void ClearMembership(VipLicenseState state)
+    {
+        state.IsVip = false;
+        state.ExpiresAt = null;
     }
 
     private VipAuthResult Finish(VipLicenseState state, ServerReply reply)

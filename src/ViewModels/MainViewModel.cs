@@ -189,6 +189,15 @@ public sealed class MainViewModel : INotifyPropertyChanged
         _deepCleanActionsViewModel = new DeepCleanActionsViewModel(log);
         _chatCleanPageViewModel = new ChatCleanPageViewModel(log, _cleaner, AddCleanHistoryRecord);
         _downloadsPageViewModel = new DownloadsCleanPageViewModel(log, _cleaner, AddCleanHistoryRecord);
+        // The home category "下载与安装包" shows what the Downloads page found.
+        _downloadsPageViewModel.PropertyChanged += (_, e) =>
+        {
+            if (e.PropertyName == nameof(DownloadsCleanPageViewModel.TotalFoundSize))
+            {
+                BuildSlimCategoryBadges();
+                BuildCleanFileGroups();
+            }
+        };
 
         // Placeholder views so bindings have a non-null ICollectionView before the rebuild methods
         // replace them. The null! initialisers depend on this.
@@ -988,32 +997,6 @@ public sealed class MainViewModel : INotifyPropertyChanged
     };
 
     /// <summary>
-    /// Precedence matters here. Keys in the first list are always pre-selected, even when
-    /// canAutoClean is false. Otherwise anything that cannot auto-clean stays unselected. History,
-    /// cookie, chat-media and rollback keys stay unselected. Everything else is selected only at
-    /// Safe or Low risk.
-    /// </summary>
-    private static bool DetermineDefaultSelection(string cleanItemKey, CleanRiskLevel riskLevel, bool canAutoClean)
-    {
-        if (cleanItemKey is "UserTemp" or "WindowsTemp" or "ChromeCache" or "AppTempLogs" or "RecycleBin" or "QQLogFiles" or "ThumbnailCache" or "WeChatLogFiles" or "DirectXCache" or "QQCacheFiles" or "QQEmojiCache" or "EdgeCache" or "CrashDump" or "WeChatCacheFiles" or "WeChatEmojiCache" or "WeChatMiniProgramCache")
-        {
-            return true;
-        }
-
-        if (!canAutoClean)
-        {
-            return false;
-        }
-
-        if (cleanItemKey is "BrowserHistoryCookies" or "ChromeHistory" or "ChromeCookies" or "EdgeHistory" or "EdgeCookies" or "RecentFiles" or "WindowsOpenHistory" or "OldWindows" or "Minidump" or "WeChatChatImages" or "WeChatChatVideos" or "WeChatReceivedFiles" or "QQChatImages" or "QQChatVideos" or "QQReceivedFiles")
-        {
-            return false;
-        }
-
-        return riskLevel is CleanRiskLevel.Safe or CleanRiskLevel.Low;
-    }
-
-    /// <summary>
     /// Any value outside the first three arms is shown as 高风险.
     /// </summary>
     private static string ToRiskLevelText(CleanRiskLevel level) => level switch
@@ -1080,14 +1063,16 @@ public sealed class MainViewModel : INotifyPropertyChanged
     }
 
     /// <summary>
-    /// Only these two keys have values; any other key returns 0, which shows as "--".
+    /// Only these two keys have values; any other key returns 0, which shows as "--". Downloads is
+    /// the Downloads page's found total, 0 until that page has scanned (or is built: a log entry
+    /// while the constructor runs already rebuilds the badges).
     /// </summary>
     private long EstimateCategoryBytes(string key)
     {
         return key switch
         {
             "ChatClean" => 7_689_207_808L,
-            "DownloadPackages" => 13_304_332_288L,
+            "DownloadPackages" => _downloadsPageViewModel?.TotalFoundSize ?? 0L,
             _ => 0L
         };
     }
@@ -1391,19 +1376,22 @@ public sealed class MainViewModel : INotifyPropertyChanged
     {
         return new[]
         {
-            CreateLargeFileGroup("下载目录", "大文件专清", LargeFileItems.Where(item => item.Type == "下载内容"), "下载目录中的大型文件，默认建议人工检查。"),
-            CreateLargeFileGroup("系统文件", "大文件专清", LargeFileItems.Where(item => item.Type == "系统文件"), "系统保护文件仅展示说明，不可删除。"),
+            CreateLargeFileGroup("下载目录", "大文件专清", LargeFileItems.Where(item => item.IsFromDownloads), "下载目录中的大型文件，默认建议人工检查。"),
+            CreateLargeFileGroup("系统文件", "大文件专清", LargeFileItems.Where(item => item.IsSystemProtected), "系统保护文件仅展示说明，不可删除。"),
             CreateLargeFileGroup("软件目录", "大文件专清", LargeFileItems.Where(item => item.Type == "软件目录"), "大型软件目录建议通过卸载程序处理。"),
-            CreateLargeFileGroup("用户文件", "大文件专清", LargeFileItems.Where(item => item.Type == "用户文件"), "用户目录中的大文件建议迁移或人工确认。")
+            CreateLargeFileGroup("用户文件", "大文件专清", LargeFileItems.Where(item => item.IsUserFile && !item.IsFromDownloads), "用户目录中的大文件建议迁移或人工确认。")
         }.Where(group => group.Items.Count > 0);
     }
 
+    /// <summary>
+    /// The rows are the Downloads page's found items; before that page has scanned there is no
+    /// group.
+    /// </summary>
     private IEnumerable<CleanFileGroup> CreateDownloadGroups()
     {
         var downloadsRoot = ExpandUserPath(@"C:\Users\%USERNAME%\Downloads");
         // RiskLevel, SuggestAction and PrimaryPath set here are overwritten by FinalizeGroup from
-        // the items. With these items the group becomes Medium / 建议迁移 and takes the Installers
-        // path.
+        // the items.
         var group = new CleanFileGroup
         {
             GroupName = "下载目录",
@@ -1416,14 +1404,14 @@ public sealed class MainViewModel : INotifyPropertyChanged
             DisplayPath = BuildDisplayPath(downloadsRoot)
         };
 
-        group.Items.Add(CreateManualCleanFileItem("安装包集合", $"{downloadsRoot}\\Installers", "安装包", 8L * 1024 * 1024 * 1024, "Downloads", CleanRiskLevel.Medium, "安装包可迁移或人工确认后删除。", CleanSuggestAction.建议检查, false, true, false, false, DateTime.Now.AddDays(-30), DateTime.Now.AddDays(-10)));
-        group.Items.Add(CreateManualCleanFileItem("压缩包集合", $"{downloadsRoot}\\Archives", "压缩包", 3L * 1024 * 1024 * 1024, "Downloads", CleanRiskLevel.Low, "压缩包建议迁移，不默认清理。", CleanSuggestAction.建议迁移, false, true, false, false, DateTime.Now.AddDays(-25), null));
-        group.Items.Add(CreateManualCleanFileItem("杂项下载文件", downloadsRoot, "下载内容", 1_400L * 1024 * 1024, "Downloads", CleanRiskLevel.Low, "下载目录默认不勾选。", CleanSuggestAction.建议检查, false, true, false, false, DateTime.Now.AddDays(-7), DateTime.Now.AddDays(-3)));
+        foreach (var item in _downloadsPageViewModel.Items)
+        {
+            group.Items.Add(CreateManualCleanFileItem(item.Name, item.FullPath, item.FileType, item.SizeBytes, item.SourceApp, item.RiskLevel, item.RiskMessage, item.SuggestAction, item.CanAutoClean, item.NeedConfirm, item.IsPrivacyRelated, item.IsSystemProtected, item.LastModifiedTime, item.LastUsedTime));
+        }
 
-        // All entries start unselected and need confirmation, so this group never contributes to a
-        // default selection.
+        // All entries start unselected, so this group never contributes to a default selection.
         FinalizeGroup(group);
-        return new[] { group };
+        return new[] { group }.Where(downloadGroup => downloadGroup.Items.Count > 0);
     }
 
     /// <summary>
@@ -1447,8 +1435,8 @@ public sealed class MainViewModel : INotifyPropertyChanged
             // always marked as needing confirmation in the item built below.
             var displayPath = item.Key == "WindowsUpdateCleanup" ? "通过 DISM 官方清理" : BuildDisplayPath(item.PrimaryPath);
             // NeedConfirm is true for the listed history, chat-media and rollback keys, for
-            // anything not marked as auto-cleanable, and for medium or high risk. IsSelected comes
-            // from DetermineDefaultSelection, not from the CleanItem's current selection.
+            // anything not marked as auto-cleanable, and for medium or high risk. IsSelected is the
+            // CleanItem's own, so the row shows what the clean takes.
             var fileItem = new CleanFileItem
             {
                 CleanItemKey = item.Key,
@@ -1470,7 +1458,7 @@ public sealed class MainViewModel : INotifyPropertyChanged
                 IsPrivacyRelated = item.Key is "ChromeHistory" or "ChromeCookies" or "EdgeHistory" or "EdgeCookies" or "RecentFiles" or "WindowsOpenHistory" or "WeChatChatImages" or "WeChatChatVideos" or "WeChatReceivedFiles" or "QQChatImages" or "QQChatVideos" or "QQReceivedFiles" or "BrowserHistoryCookies",
                 IsSystemProtected = false,
                 SourceApp = ResolveSourceApp(item),
-                IsSelected = DetermineDefaultSelection(item.Key, MapRiskLevel(item.RiskLevel), item.Key != "WindowsUpdateCleanup" && item.AutoCleanText == "可自动清理")
+                IsSelected = item.IsSelected
             };
 
             // Hooked so that toggling this item is pushed back to its CleanItem and the group
@@ -1509,7 +1497,7 @@ public sealed class MainViewModel : INotifyPropertyChanged
                 ? CleanRiskLevel.High
                 : item.Type switch
                 {
-                    "下载内容" => CleanRiskLevel.Medium,
+                    _ when item.IsFromDownloads => CleanRiskLevel.Medium,
                     "软件目录" => CleanRiskLevel.Medium,
                     _ => CleanRiskLevel.Low
                 };
@@ -1518,7 +1506,7 @@ public sealed class MainViewModel : INotifyPropertyChanged
                 ? CleanSuggestAction.不建议删除
                 : item.Type switch
                 {
-                    "下载内容" => CleanSuggestAction.建议检查,
+                    _ when item.IsFromDownloads => CleanSuggestAction.建议检查,
                     "软件目录" => CleanSuggestAction.谨慎处理,
                     _ => CleanSuggestAction.建议迁移
                 };
@@ -1530,15 +1518,15 @@ public sealed class MainViewModel : INotifyPropertyChanged
                 DisplayPath = BuildDisplayPath(item.Path),
                 FileType = item.Type switch
                 {
-                    "系统文件" => "系统缓存",
-                    "下载内容" => "安装包",
+                    _ when item.IsSystemProtected => "系统缓存",
+                    _ when item.IsFromDownloads => "安装包",
                     "软件目录" => "应用缓存",
                     _ => "大文件"
                 },
                 SizeBytes = item.SizeBytes,
                 HasScannedSize = true,
                 LastModifiedTime = DateTime.Now.AddDays(-20),
-                LastUsedTime = item.Type == "下载内容" ? DateTime.Now.AddDays(-8) : null,
+                LastUsedTime = item.IsFromDownloads ? DateTime.Now.AddDays(-8) : null,
                 RiskLevel = risk,
                 RiskMessage = systemProtected ? "系统保护，不可删除" : item.RiskDescription,
                 SuggestAction = action,
@@ -1546,7 +1534,7 @@ public sealed class MainViewModel : INotifyPropertyChanged
                 NeedConfirm = true,
                 IsPrivacyRelated = false,
                 IsSystemProtected = systemProtected,
-                SourceApp = item.Type == "软件目录" ? "Windows" : item.Type == "下载内容" ? "Downloads" : "Windows",
+                SourceApp = item.Type == "软件目录" ? "Windows" : item.IsFromDownloads ? "Downloads" : "Windows",
                 IsSelected = false // 大文件默认不勾选
             };
 
@@ -2988,6 +2976,8 @@ public sealed class MainViewModel : INotifyPropertyChanged
         OnPropertyChanged(nameof(LargeFileSelectedSummary));
         OnPropertyChanged(nameof(HasLargeFileSensitiveSelection));
         OnPropertyChanged(nameof(HasCleanHistory));
+        _safeCleanCommand.RaiseCanExecuteChanged();
+        _deepCleanCommand.RaiseCanExecuteChanged();
         UpdateNavigationAlerts();
     }
 

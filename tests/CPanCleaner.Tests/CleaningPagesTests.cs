@@ -159,6 +159,27 @@ public sealed class CleaningPagesTests : IDisposable
     }
 
     /// <summary>
+    /// The home page's safe clean: the whole-drive form over the profile's user temp category, with
+    /// one folder in it saved as a clean exclusion.
+    /// </summary>
+    [Fact]
+    public async Task HomeSafeCleanLeavesFilesInASavedExclusion()
+    {
+        var old = _temp.File("tmp/old.tmp", 100);
+        var kept = _temp.File("tmp/keep/a.tmp", 50);
+        using var _ = new Redirect(_temp, ("TMPDIR", "tmp"), ("XDG_DATA_HOME", "data"));
+        new CleanExclusionSettingsService(_log).Save(new CleanExclusionSettings { ExcludedPaths = [Path.GetDirectoryName(kept)!] });
+        var userTemp = new CleanProfileService().GetCategories().Single(category => category.Key == "UserTemp");
+        CleanItem[] items = [new() { Key = userTemp.Key, Name = userTemp.Name, RiskLevel = userTemp.RiskLevel, AutoCleanText = userTemp.AutoCleanText, PrimaryPath = userTemp.PrimaryPath, IsSelected = true }];
+
+        var result = await _cleaner.CleanAsync(items, false, new Progress<int>(), CancellationToken.None);
+
+        Assert.False(File.Exists(old));
+        Assert.True(File.Exists(kept));
+        Assert.Equal("位于清理排除路径", Assert.Single(result.Issues).Reason);
+    }
+
+    /// <summary>
     /// Points environment variables at new folders in the temp tree until disposed.
     /// </summary>
     private sealed class Redirect : IDisposable

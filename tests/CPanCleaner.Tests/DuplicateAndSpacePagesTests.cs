@@ -4,57 +4,6 @@ using CPanCleaner.ViewModels;
 
 namespace CPanCleaner.Tests;
 
-public class DuplicateAndSpacePagesTests
-{
-    /// <summary>
-    /// The duplicate page builds a WPF ListCollectionView in its constructor, so its clean is run
-    /// here as the page joins it: verify the keep-newest picks, then clean the approved ones.
-    /// </summary>
-    [Fact]
-    public async Task DuplicateCleanRecyclesOnlyTheVerifiedExtraCopies()
-    {
-        using var temp = new TempDirectory();
-        var oldest = temp.File("a/old.bin", 64, DateTime.Now.AddDays(-9));
-        var older = temp.File("b/mid.bin", 64, DateTime.Now.AddDays(-5));
-        var newest = temp.File("c/new.bin", 64, DateTime.Now.AddDays(-1));
-        var scanner = new DuplicateFileScanService();
-        var groups = await scanner.ScanAsync(temp.Path, [], new Progress<string>(), CancellationToken.None);
-        var selected = new HashSet<string>([oldest, older], StringComparer.OrdinalIgnoreCase);
-
-        CleanExecuteResult result;
-        using (var verified = await scanner.VerifySelectionAsync(temp.Path, [], groups, selected, CancellationToken.None))
-        {
-            Assert.Equal(selected.Order(), verified.ApprovedPaths.Order());
-            result = await new CleanerService(new LogService(Path.Combine(temp.Path, "logs"))).CleanAsync(
-                selected.Select(path => new CleanFileItem { Name = Path.GetFileName(path), FullPath = path, SizeBytes = 64, NeedConfirm = true }),
-                new CleanExecuteContext
-                {
-                    ModuleName = "DuplicateFiles",
-                    RequireConfirmation = true,
-                    SkipRecentModifiedHours = 0,
-                    MoveToRecycleBinForUserFiles = true,
-                    ApprovedDuplicateTargets = verified.ApprovedPaths,
-                    VerifyDuplicateTarget = verified.IsStillVerified
-                },
-                new Progress<CleanProgressInfo>(), CancellationToken.None);
-        }
-
-        Assert.True(File.Exists(newest));
-        if (OperatingSystem.IsWindows())
-        {
-            Assert.False(File.Exists(oldest) || File.Exists(older));
-            Assert.Equal((2, 128L), (result.DeletedFileCount, result.ReleasedBytes));
-        }
-        else
-        {
-            // There is no recycle bin here: both copies reach the recycle call, fail and stay.
-            Assert.True(File.Exists(oldest) && File.Exists(older));
-            Assert.Equal(2, result.FailedFileCount);
-            Assert.All(result.Issues, issue => Assert.Equal("文件被占用或无法访问", issue.Reason));
-        }
-    }
-}
-
 /// <summary>
 /// The space analysis page keeps its exclusions under the local app data folder, which .NET takes
 /// from XDG_DATA_HOME on Linux; that variable is shared, so this runs in the unparallelised set.

@@ -244,6 +244,31 @@ public class ScanningSharedStateTests
     }
 
     /// <summary>
+    /// The home scan's estimates read the local app data folder, which .NET takes from
+    /// XDG_DATA_HOME here: the thumbnail cache is not counted again as a crash dump.
+    /// </summary>
+    [Fact]
+    public async Task HomeEstimatesCountOnlyEachKeysOwnFiles()
+    {
+        using var temp = new TempDirectory();
+        temp.File("data/Microsoft/Windows/Explorer/thumbcache_256.db", 3000);
+        temp.File("data/CrashDumps/app.exe.1234.dmp", 700);
+        var items = new ObservableCollection<CleanItem> { new() { Key = "ThumbnailCache" }, new() { Key = "CrashDump" } };
+        var previous = Environment.GetEnvironmentVariable("XDG_DATA_HOME");
+        Environment.SetEnvironmentVariable("XDG_DATA_HOME", Path.Combine(temp.Path, "data"));
+        try
+        {
+            await new DiskScannerService(new LogService(temp.Path)).ScanAsync(items, default);
+        }
+        finally
+        {
+            Environment.SetEnvironmentVariable("XDG_DATA_HOME", previous);
+        }
+
+        Assert.Equal((3000L, 700L), (items[0].EstimatedSizeBytes, items[1].EstimatedSizeBytes));
+    }
+
+    /// <summary>
     /// Saved exclusions live in the user's settings file, so they are restored afterwards.
     /// </summary>
     [Fact]

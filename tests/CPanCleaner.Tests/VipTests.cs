@@ -16,13 +16,17 @@ public class VipTests
         using var temp = new TempDirectory();
         using var server = new MemberServerStandIn();
         var service = new VipAuthService(new LogService(temp.Path), temp.Path, () => "this-device");
-        var state = new VipLicenseState { ApiBaseUrl = server.BaseUrl, MachineFingerprint = "device" };
+        var state = new VipLicenseState { ApiBaseUrl = server.BaseUrl, MachineFingerprint = "device", IsVip = true, ExpiresAt = DateTime.Now.AddYears(1) };
 
+        var login = await service.DeviceLoginAsync(state);
+        var clearedByLogin = !state.IsVip && state.ExpiresAt is null && !service.Load().IsVip;
+        state.IsVip = true;
+        state.ExpiresAt = DateTime.Now.AddYears(1);
         var results = new[]
         {
-            await service.DeviceLoginAsync(state),
-            await service.ActivateAsync(state, "CODE-1234"),
+            login,
             await service.RefreshProfileAsync(state),
+            await service.ActivateAsync(state, "CODE-1234"),
             await service.UnlockBasicCleanAsync(state, "口令"),
         };
         var payment = await service.CreatePaymentAsync(state, "lifetime");
@@ -31,7 +35,9 @@ public class VipTests
         Assert.All(results, r => Assert.Equal(new VipAuthResult(false, MemberServerStandIn.RefusalMessage), r));
         Assert.All(new[] { payment, check }, p => Assert.Equal(MemberServerStandIn.RefusalMessage, p.Message));
         Assert.False(payment.Success || check.Success || check.Paid);
+        Assert.True(clearedByLogin);
         Assert.False(state.IsVip || state.IsFollowUnlocked || state.IsLoggedIn);
+        Assert.Null(state.ExpiresAt);
         Assert.Equal(string.Empty, state.LastOrderNo);
         Assert.Equal(MemberServerStandIn.RefusalMessage, state.LastMessage);
     }
