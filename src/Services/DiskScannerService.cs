@@ -34,7 +34,8 @@ public sealed class DiskScannerService
         foreach (var item in items.Where(i => i.IsAllowed))
         {
             // A cancellation raised inside EstimateAsync is caught below and marks that item
-            // failed. This check at the start of the next pass is what ends the scan.
+            // failed. This check at the start of the next pass, or the one after the last item,
+            // is what ends the scan.
             token.ThrowIfCancellationRequested();
             // Reset before estimating so the item shows the scanning state and no stale size
             // survives if the estimate throws.
@@ -62,6 +63,7 @@ public sealed class DiskScannerService
             }
         }
 
+        token.ThrowIfCancellationRequested();
         return total;
     }
 
@@ -83,7 +85,7 @@ public sealed class DiskScannerService
             "RecycleBin" => BuildSizeResult(EstimateRecycleBin(), true),
             "ThumbnailCache" => BuildSizeResult(EstimateKnownFiles(new[] { Path.Combine(localAppData, "Microsoft", "Windows", "Explorer") }, "thumbcache"), Directory.Exists(Path.Combine(localAppData, "Microsoft", "Windows", "Explorer"))),
             "CrashDump" => BuildSizeResult(EstimateKnownFiles(new[] { localAppData, Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.CommonApplicationData), "Microsoft", "Windows", "WER") }, ".dmp"), true),
-            "WindowsLogsTemp" => BuildSizeResult(EstimateKnownFiles(new[] { Path.Combine(windows, "Logs"), Path.Combine(windows, "Temp") }, ".log"), true),
+            "WindowsLogsTemp" => BuildSizeResult(EstimateKnownFiles(new[] { Path.Combine(windows, "Logs") }, ".log"), true),
             "DirectXCache" => BuildSizeResult(EstimateFolderSize(Path.Combine(localAppData, "D3DSCache"), token), Directory.Exists(Path.Combine(localAppData, "D3DSCache"))),
             "EdgeCache" => BuildSizeResult(EstimateBrowserCache(localAppData, "Microsoft", "Edge", token), Directory.Exists(Path.Combine(localAppData, "Microsoft", "Edge", "User Data", "Default"))),
             "ChromeCache" => BuildSizeResult(EstimateBrowserCache(localAppData, "Google", "Chrome", token), Directory.Exists(Path.Combine(localAppData, "Google", "Chrome", "User Data", "Default"))),
@@ -163,8 +165,8 @@ public sealed class DiskScannerService
     private long ScanFolder(string path, CancellationToken token) => EstimateFolderSize(path, token);
 
     /// <summary>
-    /// A missing folder gives 0. The catch below also catches the OperationCanceledException from
-    /// the per-file check, so a cancelled walk logs and returns 0 instead of throwing.
+    /// A missing folder gives 0. A cancelled walk throws OperationCanceledException, so the item
+    /// is marked failed rather than empty.
     /// </summary>
     private long EstimateFolderSize(string path, CancellationToken token)
     {
@@ -194,7 +196,7 @@ public sealed class DiskScannerService
             _log.Warn(ex.Message);
             return 0;
         }
-        catch (Exception ex)
+        catch (Exception ex) when (ex is not OperationCanceledException)
         {
             _log.Warn(ex.Message);
             return 0;
@@ -258,7 +260,7 @@ public sealed class DiskScannerService
                     total += new FileInfo(path).Length;
                 }
             }
-            catch (Exception ex)
+            catch (Exception ex) when (ex is not OperationCanceledException)
             {
                 _log.Warn($"扫描失败 {path}: {ex.Message}");
             }

@@ -181,6 +181,7 @@ public sealed class CDiskSlimViewModel : INotifyPropertyChanged
         // Any earlier source is cancelled before a new one replaces it.
         _scanCts?.Cancel();
         _scanCts = new CancellationTokenSource();
+        CleanScanResult? result = null;
 
         try
         {
@@ -219,7 +220,7 @@ public sealed class CDiskSlimViewModel : INotifyPropertyChanged
                 StatusText = string.IsNullOrWhiteSpace(info.CurrentMessage) ? "正在快速扫描系统缓存和浏览器缓存..." : info.CurrentMessage;
             });
 
-            var result = await _scanService.ScanAsync(context, progress, _scanCts.Token);
+            result = await _scanService.ScanAsync(context, progress, _scanCts.Token);
             // Failed groups are kept even at zero bytes so the failure stays visible; empty
             // successful groups are dropped.
             foreach (var group in QuickCleanSelection.PrepareScanResults(result.Groups.Where(group => group.TotalSizeBytes > 0 || group.ScanStatus == ScanStatus.Failed)))
@@ -249,11 +250,13 @@ public sealed class CDiskSlimViewModel : INotifyPropertyChanged
         finally
         {
             // Runs after success, cancel or failure, so the page always returns to idle with
-            // progress reset.
+            // progress reset. A partly failed scan keeps its warning over the selection summary.
+            var statusText = StatusText;
             IsScanning = false;
             ScanProgressValue = 0;
             CurrentScanPath = string.Empty;
             RefreshSelection();
+            if (result is { Success: false }) StatusText = statusText;
             RefreshDiskStatus();
         }
     }
@@ -274,6 +277,7 @@ public sealed class CDiskSlimViewModel : INotifyPropertyChanged
             var selectedItems = Groups
                 .SelectMany(group => group.Items)
                 .Where(item => item.IsSelected && item.CanAutoClean)
+                .DistinctBy(item => item.TargetIdentity, StringComparer.OrdinalIgnoreCase)
                 .ToList();
 
             // Files modified within 24 hours are skipped, matching the 24-hour minimum age used
@@ -310,6 +314,8 @@ public sealed class CDiskSlimViewModel : INotifyPropertyChanged
             // The result dialog is shown through the application dispatcher.
             await Application.Current.Dispatcher.InvokeAsync(() => System.Windows.MessageBox.Show(_lastResultText, "C盘瘦身", MessageBoxButton.OK, MessageBoxImage.Information));
             StatusText = _lastResultText;
+            // The clean is over, so the rescan is allowed (CanScan is false while cleaning).
+            IsCleaning = false;
             await ScanAsync();
         }
         catch (OperationCanceledException)

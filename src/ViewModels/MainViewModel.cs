@@ -1525,7 +1525,7 @@ public sealed class MainViewModel : INotifyPropertyChanged
                 },
                 SizeBytes = item.SizeBytes,
                 HasScannedSize = true,
-                LastModifiedTime = DateTime.Now.AddDays(-20),
+                LastModifiedTime = item.LastModifiedTime,
                 LastUsedTime = item.IsFromDownloads ? DateTime.Now.AddDays(-8) : null,
                 RiskLevel = risk,
                 RiskMessage = systemProtected ? "系统保护，不可删除" : item.RiskDescription,
@@ -2256,8 +2256,7 @@ public sealed class MainViewModel : INotifyPropertyChanged
     }
 
     /// <summary>
-    /// Only files directly inside each top-level folder are summed. A folder whose content sits in
-    /// subfolders can measure under the threshold.
+    /// Each top-level folder is summed with its subfolders; links are not followed.
     /// </summary>
     private void AddProgramFilesTopLevel(ICollection<LargeFileItem> items, string root)
     {
@@ -2276,7 +2275,7 @@ public sealed class MainViewModel : INotifyPropertyChanged
                 {
                     // If summing fails, size stays 0 and the folder is dropped by the threshold
                     // below.
-                    size = Directory.EnumerateFiles(directory, "*", SearchOption.TopDirectoryOnly)
+                    size = FileSafetyHelper.EnumerateFilesSafe(directory, true)
                         .Sum(file => new FileInfo(file).Length);
                 }
                 catch

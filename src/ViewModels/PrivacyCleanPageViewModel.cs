@@ -97,6 +97,8 @@ public sealed class PrivacyCleanPageViewModel : INotifyPropertyChanged
                 OnPropertyChanged(nameof(ShowScanProgress));
                 OnPropertyChanged(nameof(CanScan));
                 OnPropertyChanged(nameof(CanCleanSelected));
+                OnPropertyChanged(nameof(MainTitle));
+                OnPropertyChanged(nameof(ShowEmptyState));
             }
         }
     }

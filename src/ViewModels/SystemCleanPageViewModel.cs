@@ -112,6 +112,8 @@ public sealed class SystemCleanPageViewModel : INotifyPropertyChanged
                 OnPropertyChanged(nameof(CanScan));
                 OnPropertyChanged(nameof(CanCleanSelected));
                 OnPropertyChanged(nameof(ShowScanProgress));
+                OnPropertyChanged(nameof(MainTitle));
+                OnPropertyChanged(nameof(ShowEmptyState));
             }
         }
     }
@@ -173,8 +175,8 @@ public sealed class SystemCleanPageViewModel : INotifyPropertyChanged
 
     private async Task ScanAsync()
     {
-        // IsScanning is set before PageStatus because only the PageStatus setter raises MainTitle,
-        // and MainTitle must already see the scan as running.
+        // IsScanning is set before PageStatus, so MainTitle raised by the PageStatus setter already
+        // sees the scan as running.
         IsScanning = true;
         PageStatus = PageWorkStatus.Scanning;
         ScanProgressValue = 0;

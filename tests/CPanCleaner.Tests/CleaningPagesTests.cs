@@ -180,6 +180,35 @@ public sealed class CleaningPagesTests : IDisposable
     }
 
     /// <summary>
+    /// The pages scan drive "C", where nothing but the recycle bin's group is found here. What a
+    /// binding last read of the title and empty state must be the finished scan's.
+    /// </summary>
+    [Fact]
+    public async Task ScanPagesShowTheFinishedTitleAndEmptyState()
+    {
+        var system = new SystemCleanPageViewModel(_log, _cleaner);
+        var privacy = new PrivacyCleanPageViewModel(_log, _cleaner);
+        var systemShown = Bound(system);
+        var privacyShown = Bound(privacy);
+
+        await ((RelayCommand)system.ScanCommand).ExecuteAsync(null);
+        await ((RelayCommand)privacy.ScanCommand).ExecuteAsync(null);
+
+        Assert.Equal(("发现项目大小 0 B", system.ShowEmptyState), (systemShown[nameof(system.MainTitle)], systemShown[nameof(system.ShowEmptyState)]));
+        Assert.Equal(("发现 0 项隐私痕迹", true), (privacyShown[nameof(privacy.MainTitle)], privacyShown[nameof(privacy.ShowEmptyState)]));
+    }
+
+    /// <summary>
+    /// The last value each raised property had when it was raised, as a binding reads it.
+    /// </summary>
+    private static Dictionary<string, object?> Bound(System.ComponentModel.INotifyPropertyChanged page)
+    {
+        var shown = new Dictionary<string, object?>();
+        page.PropertyChanged += (_, e) => shown[e.PropertyName!] = page.GetType().GetProperty(e.PropertyName!)!.GetValue(page);
+        return shown;
+    }
+
+    /// <summary>
     /// Points environment variables at new folders in the temp tree until disposed.
     /// </summary>
     private sealed class Redirect : IDisposable

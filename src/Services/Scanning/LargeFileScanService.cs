@@ -202,11 +202,9 @@ public sealed class LargeFileScanService : CleanScanServiceBase
                 long size;
                 try
                 {
-                    // Only files directly inside each program folder are summed; nested subfolders
-                    // add nothing. A file that cannot be read counts as 0 bytes.
-                    size = Directory.EnumerateFiles(directory, "*", SearchOption.TopDirectoryOnly)
-                        .Select(file => { try { return new FileInfo(file).Length; } catch { return 0L; } })
-                        .Sum();
+                    // The whole program folder is summed, nested subfolders included. A file that
+                    // cannot be read adds a warning and counts as 0 bytes.
+                    size = EstimateDirectorySize(directory, warnings, cancellationToken);
                 }
                 catch (Exception ex) { warnings.Add(directory + ": " + ex.Message); continue; }
 
