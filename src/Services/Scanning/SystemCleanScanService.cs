@@ -109,7 +109,7 @@ namespace CPanCleaner.Services.Scanning
             // read here before the caller adds these results.
             HashSet<string> seen = earlierGroups.SelectMany(static g => g.Items).Select(static i => i.TargetIdentity).ToHashSet(StringComparer.OrdinalIgnoreCase);
             List<CleanFileGroup> groups = [];
-            Dictionary<string, string[]> roots_cache = new(StringComparer.OrdinalIgnoreCase);
+            Dictionary<string, string[]> expansionCache = new(StringComparer.OrdinalIgnoreCase);
             // Rules that share a name merge into one group per app, and an app with no accepted
             // files produces no group.
             foreach (IGrouping<string, CommunityRule> app in CommunityRules.Value.GroupBy(static r => r.Name))
@@ -127,7 +127,7 @@ namespace CPanCleaner.Services.Scanning
                         continue;
                     }
 
-                    foreach (string directory in ExpandCachePath(root, rule.RelativePath, roots_cache, token))
+                    foreach (string directory in ExpandCachePath(root, rule.RelativePath, expansionCache, token))
                     {
                         // A directory holding these profile marker files is skipped as a whole, so
                         // browser-style profile data is never scanned.
