@@ -95,8 +95,7 @@ namespace CPanCleaner.Services.Scanning
             // from the running process's folders.
             Dictionary<string, string> roots = new() { ["Local"] = localAppData, ["Roaming"] = roamingAppData, ["LocalLow"] = Path.Combine(context.CurrentUserProfilePath, "AppData", "LocalLow") };
 
-            Task<List<CleanFileGroup>> task = Task.Run(() => ScanCommunityCaches(roots, context, progress, warnings, token, earlierGroups), token);
-            return task;
+            return Task.Run(() => ScanCommunityCaches(roots, context, progress, warnings, token, earlierGroups), token);
         }
 
         internal List<CleanFileGroup> ScanCommunityCaches(IReadOnlyDictionary<string, string> roots, CleanScanContext context,
@@ -378,7 +377,6 @@ namespace CPanCleaner.Services.Scanning
                 {
                     string groupPath = @"C:\$Recycle.Bin";
                     (long bytes, long items) = RecycleBinService.Query();
-                    long recycleBinSize = bytes;
                     // The group is empty only when the item count is zero, whatever the byte
                     // total.
                     if (items == 0)
@@ -390,7 +388,7 @@ namespace CPanCleaner.Services.Scanning
                     }
 
                     // The recycle bin is one item holding its total size, with no write time.
-                    CleanFileItem item = CreateItem("回收站内容", groupPath, "系统缓存", recycleBinSize, default, CleanRiskLevel.Safe, "清空当前账户在 C 盘的回收站，回收站内的文件将无法再从此处恢复。", SuggestClean, true, false, false, false, "Windows");
+                    CleanFileItem item = CreateItem("回收站内容", groupPath, "系统缓存", bytes, default, CleanRiskLevel.Safe, "清空当前账户在 C 盘的回收站，回收站内的文件将无法再从此处恢复。", SuggestClean, true, false, false, false, "Windows");
                     item.CleanItemKey = "RecycleBin";
                     return CreateGroup("回收站", "系统清理", groupPath, CleanRiskLevel.Safe, SuggestClean, [item], true);
                 }
