@@ -277,7 +277,7 @@ namespace CPanCleaner.Services.Scanning
                 cancellationToken.ThrowIfCancellationRequested();
                 // RequiresConfirmation flips three settings together: suggest check, not
                 // preselected and needs confirmation; otherwise suggest clean and preselected.
-                groups.Add(await ScanDirectoryGroupAsync($"{rule.Name} 缓存", "第三方软件", paths, "应用缓存", CleanRiskLevel.Low, rule.Description, rule.RequiresConfirmation ? SuggestCheck : SuggestClean, !rule.RequiresConfirmation, rule.RequiresConfirmation, progress, context, warnings, cancellationToken, sourceApp: rule.Name, cleanItemKey: "ThirdPartyCache:" + rule.Name));
+                groups.Add(await ScanDirectoryGroupAsync($"{rule.Name} 缓存", "第三方软件", paths, "应用缓存", CleanRiskLevel.Low, rule.Description, rule.RequiresConfirmation ? SuggestCheck : SuggestClean, !rule.RequiresConfirmation, rule.RequiresConfirmation, progress, context, warnings, cancellationToken, sourceApp: rule.Name, cleanItemKey: ThirdPartyCacheCatalog.ItemKeyPrefix + rule.Name));
             }
 
             // 按扩展规则扫描应用缓存和诊断文件
@@ -300,7 +300,7 @@ namespace CPanCleaner.Services.Scanning
                 List<string> distinctPaths = paths.Where(path => !string.IsNullOrWhiteSpace(path)).Distinct(StringComparer.OrdinalIgnoreCase).ToList();
                 // Only keys with the "ThirdPartyCache:" prefix switch on the extra
                 // application-cache checks.
-                bool applicationCache = cleanItemKey.StartsWith("ThirdPartyCache:", StringComparison.Ordinal);
+                bool applicationCache = cleanItemKey.StartsWith(ThirdPartyCacheCatalog.ItemKeyPrefix, StringComparison.Ordinal);
                 // && binds tighter than ||, so the protection and private-data checks apply only
                 // to third-party cache groups. The private check runs against each root that
                 // contains the file, so the relative path is taken from the root the file came
