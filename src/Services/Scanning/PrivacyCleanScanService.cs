@@ -32,7 +32,7 @@ public sealed class PrivacyCleanScanService : CleanScanServiceBase
                 // Cancellation is checked before each profile so a long run over many profiles
                 // stops between them as well as inside the scan.
                 cancellationToken.ThrowIfCancellationRequested();
-                groups.Add(await ScanBrowserProfileAsync(root.Name, root.ProcessName, profile, progress, context, warnings, cancellationToken));
+                groups.Add(await ScanBrowserProfileAsync(root.Name, root.SourceApp, profile, progress, context, warnings, cancellationToken));
             }
         }
 
@@ -45,7 +45,7 @@ public sealed class PrivacyCleanScanService : CleanScanServiceBase
 
     internal async Task<CleanFileGroup> ScanBrowserProfileAsync(
         string browserName,
-        string processName,
+        string sourceApp,
         string profilePath,
         IProgress<ScanProgressInfo>? progress,
         CleanScanContext context,
@@ -71,23 +71,23 @@ public sealed class PrivacyCleanScanService : CleanScanServiceBase
                 context,
                 progress,
                 _ => true,
-                file => CreateItem(file.Name, file.FullName, "浏览器缓存", file.Length, file.LastWriteTime, CleanRiskLevel.Safe, "浏览器缓存可安全清理，关闭浏览器后效果更好。", SuggestClean, true, false, false, false, processName),
+                file => CreateItem(file.Name, file.FullName, "浏览器缓存", file.Length, file.LastWriteTime, CleanRiskLevel.Safe, "浏览器缓存可安全清理，关闭浏览器后效果更好。", SuggestClean, true, false, false, false, sourceApp),
                 warnings,
                 cancellationToken));
 
             // A missing file is silently skipped; any other failure reading it becomes a warning
             // and the scan of this profile continues.
-            TryAddBrowserFile(items, Path.Combine(profilePath, "History"), "History", processName, CleanRiskLevel.High, "删除后浏览记录将消失。", affectsLogin: false, true, warnings);
-            TryAddBrowserFile(items, Path.Combine(profilePath, "Cookies"), "Cookies", processName, CleanRiskLevel.High, "删除后网站可能需要重新登录。", affectsLogin: true, true, warnings);
+            TryAddBrowserFile(items, Path.Combine(profilePath, "History"), "History", sourceApp, CleanRiskLevel.High, "删除后浏览记录将消失。", affectsLogin: false, true, warnings);
+            TryAddBrowserFile(items, Path.Combine(profilePath, "Cookies"), "Cookies", sourceApp, CleanRiskLevel.High, "删除后网站可能需要重新登录。", affectsLogin: true, true, warnings);
             // Cookies are probed at both the profile root and under "Network", since either
             // location may exist; each found file becomes its own item.
-            TryAddBrowserFile(items, Path.Combine(profilePath, "Network", "Cookies"), "Network Cookies", processName, CleanRiskLevel.High, "删除后网站可能需要重新登录。", affectsLogin: true, true, warnings);
-            TryAddBrowserFile(items, Path.Combine(profilePath, "Top Sites"), "Top Sites", processName, CleanRiskLevel.Medium, "删除后新标签页常用网站记录会重建。", affectsLogin: false, true, warnings);
+            TryAddBrowserFile(items, Path.Combine(profilePath, "Network", "Cookies"), "Network Cookies", sourceApp, CleanRiskLevel.High, "删除后网站可能需要重新登录。", affectsLogin: true, true, warnings);
+            TryAddBrowserFile(items, Path.Combine(profilePath, "Top Sites"), "Top Sites", sourceApp, CleanRiskLevel.Medium, "删除后新标签页常用网站记录会重建。", affectsLogin: false, true, warnings);
             // Session and storage folders are expanded file by file and left unselected, since
             // removing them affects session restore or site data.
-            TryAddDirectoryItems(items, Path.Combine(profilePath, "Sessions"), "Sessions", processName, CleanRiskLevel.High, "会影响当前浏览器会话恢复。", false, true, warnings, context, progress, cancellationToken);
-            TryAddDirectoryItems(items, Path.Combine(profilePath, "Session Storage"), "Session Storage", processName, CleanRiskLevel.High, "可能影响网站会话状态。", false, true, warnings, context, progress, cancellationToken);
-            TryAddDirectoryItems(items, Path.Combine(profilePath, "Local Storage"), "Local Storage", processName, CleanRiskLevel.High, "可能影响网站本地数据。", false, true, warnings, context, progress, cancellationToken);
+            TryAddDirectoryItems(items, Path.Combine(profilePath, "Sessions"), "Sessions", sourceApp, CleanRiskLevel.High, "会影响当前浏览器会话恢复。", false, true, warnings, context, progress, cancellationToken);
+            TryAddDirectoryItems(items, Path.Combine(profilePath, "Session Storage"), "Session Storage", sourceApp, CleanRiskLevel.High, "可能影响网站会话状态。", false, true, warnings, context, progress, cancellationToken);
+            TryAddDirectoryItems(items, Path.Combine(profilePath, "Local Storage"), "Local Storage", sourceApp, CleanRiskLevel.High, "可能影响网站本地数据。", false, true, warnings, context, progress, cancellationToken);
 
             return CreateGroup(profileLabel, "隐私清理", profilePath, CleanRiskLevel.High, SuggestCheck, items.OrderByDescending(item => item.SizeBytes), true);
         }, cancellationToken).ConfigureAwait(false);
@@ -213,7 +213,7 @@ public sealed class PrivacyCleanScanService : CleanScanServiceBase
     /// Roots are yielded whether or not they exist; GetBrowserProfiles filters out the missing
     /// ones.
     /// </summary>
-    private static IEnumerable<(string Name, string ProcessName, string Path)> GetBrowserRoots()
+    private static IEnumerable<(string Name, string SourceApp, string Path)> GetBrowserRoots()
     {
         var localAppData = Environment.GetFolderPath(Environment.SpecialFolder.LocalApplicationData);
         var appData = Environment.GetFolderPath(Environment.SpecialFolder.ApplicationData);
