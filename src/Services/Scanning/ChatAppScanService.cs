@@ -54,7 +54,7 @@ public sealed class ChatAppScanService : CleanScanServiceBase
                 file => definition.CleanItemKey != "WeChatModernLogs" || file.Extension.Equals(".xlog", StringComparison.OrdinalIgnoreCase),
                 file =>
                 {
-                    var item = CreateItem(file.Name, file.FullName, definition.FileType, file.Length, file.LastWriteTime, definition.RiskLevel, definition.WarningText, definition.SuggestAction, definition.DefaultSelected, definition.IsUserFile, definition.RequiresConfirmation, false, sourceApp);
+                    var item = CreateItem(file.Name, file.FullName, definition.FileType, file.Length, file.LastWriteTime, definition.RiskLevel, definition.WarningText, definition.SuggestAction, definition.DefaultSelected, definition.RequiresConfirmation, definition.IsUserFile, false, sourceApp);
                     item.CleanItemKey = definition.CleanItemKey;
                     return item;
                 },
