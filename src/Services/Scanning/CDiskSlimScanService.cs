@@ -9,9 +9,9 @@ namespace CPanCleaner.Services.Scanning;
 
 /// <summary>
 /// C盘瘦身页面的统一扫描服务。
-/// 这里只"编排"各个子模块的现有扫描服务，不再重复实现扫描逻辑，
+/// 这里只编排各个子模块的扫描服务，本身不实现扫描逻辑，
 /// 保证系统清理、浏览器痕迹清理、大文件专清、聊天软件清理、下载与安装包
-/// 五个模块全部走各自原有的规则，确保现有模块功能完全不变。
+/// 五个模块全部走各自的规则。
 /// </summary>
 public sealed class CDiskSlimScanService : ICleanScanService
 {
