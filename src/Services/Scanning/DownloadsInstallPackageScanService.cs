@@ -44,7 +44,7 @@ public sealed class DownloadsInstallPackageScanService : CleanScanServiceBase
                 {
                     var category = group.Key;
                     // Only the 隐私提醒 group can hold privacy-related items, so only that group
-                    // becomes 敏感.
+                    // becomes High.
                     var riskLevel = group.Any(item => item.IsPrivacyRelated) ? CleanRiskLevel.High : CleanRiskLevel.Medium;
                     var suggestAction = ResolveSuggestAction(category);
                     return CreateGroup(category, "下载与安装包", category, riskLevel, suggestAction, group.OrderByDescending(item => item.SizeBytes), true);

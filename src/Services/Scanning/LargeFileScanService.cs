@@ -76,7 +76,7 @@ public sealed class LargeFileScanService : CleanScanServiceBase
             // largest entry for a path. Overlapping roots such as Users and Users\Public yield the
             // same paths twice, and so can both Program Files folders in a 32-bit process.
             // Take(200) caps the total across all categories, so it runs before the category
-            // grouping. Group risk is Critical when any item is system-protected, and directory
+            // grouping. Group risk is High when any item is system-protected, and directory
             // and Program Files items are flagged that way.
             return items
                 .OrderByDescending(item => item.SizeBytes)
