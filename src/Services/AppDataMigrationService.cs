@@ -485,11 +485,11 @@ public sealed class AppDataMigrationService
                     throw new IOException("请先检查搬家记录。" + file);
                 var unknown = JsonSerializer.Deserialize<Journal>(File.ReadAllText(file));
                 if (unknown?.Phase == Phase.Restored) continue;
-                string? source2 = unknown?.SourcePath;
-                if (source2 is null || !key.Equals(AppDataMigrationCatalog.CustomKey(
-                    AppDataMigrationCatalog.ValidatePathSyntax(source2)), StringComparison.OrdinalIgnoreCase))
+                string? recordedSource = unknown?.SourcePath;
+                if (recordedSource is null || !key.Equals(AppDataMigrationCatalog.CustomKey(
+                    AppDataMigrationCatalog.ValidatePathSyntax(recordedSource)), StringComparison.OrdinalIgnoreCase))
                     throw new IOException("存在无法识别的目录搬家记录，请先检查记录。" + file);
-                application = new AppDataMigrationApp(key, key, source2, string.Empty);
+                application = new AppDataMigrationApp(key, key, recordedSource, string.Empty);
             }
             var journal = ReadJournal(application);
             if (journal is null || journal.Phase == Phase.Restored) continue;
