@@ -16,5 +16,5 @@ internal sealed record DuplicateFileGroup(IReadOnlyList<DuplicateFileMatch> File
     /// Bytes freed by keeping one copy, using the first file's size for all of them. For example,
     /// three 10 MB files give 20 MB. Files must be non-empty.
     /// </summary>
-    public long ReclaimableBytes => ((long)Files.Count - 1) * Files[0].SizeBytes;
+    public long ReclaimableBytes => (Files.Count - 1) * Files[0].SizeBytes;
 }

@@ -82,7 +82,7 @@ internal sealed class DuplicateFileScanService
                 sameContent.Add(file);
             }
 
-            return (IReadOnlyList<DuplicateFileGroup>)byHash.Values.Where(files => files.Count >= 2)
+            return byHash.Values.Where(files => files.Count >= 2)
                 .Select(files => new DuplicateFileGroup(files))
                 .OrderByDescending(group => group.ReclaimableBytes)
                 .ToArray();
