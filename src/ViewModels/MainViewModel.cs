@@ -849,13 +849,13 @@ public sealed class MainViewModel : INotifyPropertyChanged
         var privacyCount = CleanItems.Where(item => item.Key is "EdgeCache" or "ChromeCache" or "BrowserHistoryCookies").Sum(item => item.FileCount);
         var largeFileBytes = LargeFileItems.Sum(item => item.SizeBytes);
         var chatBytes = CleanItems.Where(item => item.Key.StartsWith("WeChat", StringComparison.OrdinalIgnoreCase) || item.Key.StartsWith("QQ", StringComparison.OrdinalIgnoreCase)).Sum(item => item.EstimatedSizeBytes);
-        var downloadCount = EstimateCategoryBytes("DownloadPackages");
+        var downloadBytes = EstimateCategoryBytes("DownloadPackages");
 
         UpdateSlimBadge("SystemClean", systemBytes, asCount: false, preferMb: false);
         UpdateSlimBadge("PrivacyClean", privacyCount, asCount: true, preferMb: false);
         UpdateSlimBadge("LargeFiles", largeFileBytes, asCount: false, preferMb: false);
         UpdateSlimBadge("ChatClean", chatBytes, asCount: false, preferMb: false);
-        UpdateSlimBadge("DownloadPackages", downloadCount, asCount: false, preferMb: false);
+        UpdateSlimBadge("DownloadPackages", downloadBytes, asCount: false, preferMb: false);
 
         // The Settings badge is passed 0 with emptyWhenZero, so it is always blank.
         UpdateNavigationBadge("Home", TotalCleanableBytes, asCount: false, preferMb: false);
@@ -863,7 +863,7 @@ public sealed class MainViewModel : INotifyPropertyChanged
         UpdateNavigationBadge("PrivacyClean", privacyCount, asCount: true, preferMb: false);
         UpdateNavigationBadge("LargeFiles", largeFileBytes, asCount: false, preferMb: false);
         UpdateNavigationBadge("ChatClean", chatBytes, asCount: false, preferMb: false);
-        UpdateNavigationBadge("DownloadPackages", downloadCount, asCount: false, preferMb: false);
+        UpdateNavigationBadge("DownloadPackages", downloadBytes, asCount: false, preferMb: false);
         UpdateNavigationBadge("CleanHistory", CleanHistoryRecords.Count, asCount: true, preferMb: false);
         UpdateNavigationBadge("Settings", 0, asCount: false, preferMb: false, emptyWhenZero: true);
     }
