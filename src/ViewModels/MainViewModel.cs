@@ -2547,12 +2547,12 @@ public sealed class MainViewModel : INotifyPropertyChanged
 
         if (!string.IsNullOrWhiteSpace(fileItem.CleanItemKey))
         {
-            var privacyItem = CleanItems.FirstOrDefault(item => item.Key == fileItem.CleanItemKey);
+            var cleanItem = CleanItems.FirstOrDefault(item => item.Key == fileItem.CleanItemKey);
             // Compared before assigning, so an already matching CleanItem raises no second round
             // of change events.
-            if (privacyItem is not null && privacyItem.IsSelected != fileItem.IsSelected)
+            if (cleanItem is not null && cleanItem.IsSelected != fileItem.IsSelected)
             {
-                privacyItem.IsSelected = fileItem.IsSelected;
+                cleanItem.IsSelected = fileItem.IsSelected;
             }
         }
 
