@@ -2012,7 +2012,7 @@ public sealed class MainViewModel : INotifyPropertyChanged
 
         // Process lookups run only when matching items are selected. Lookup errors count as "not
         // running".
-        if (CleanItems.Where(item => item.IsSelected && item.Key.StartsWith("WeChat", StringComparison.OrdinalIgnoreCase)).ToList() is { Count: > 0 } selectedWeChatItems &&
+        if (CleanItems.Where(item => item.IsSelected && item.Key.StartsWith("WeChat", StringComparison.OrdinalIgnoreCase)).ToList() is { Count: > 0 } &&
             IsAnyProcessRunning("WeChat", "Weixin", "WeChatAppEx") &&
             ConfirmAppRunningRequest is not null &&
             !ConfirmAppRunningRequest("微信"))
@@ -2021,7 +2021,7 @@ public sealed class MainViewModel : INotifyPropertyChanged
             return;
         }
 
-        if (CleanItems.Where(item => item.IsSelected && item.Key.StartsWith("QQ", StringComparison.OrdinalIgnoreCase)).ToList() is { Count: > 0 } selectedQQItems &&
+        if (CleanItems.Where(item => item.IsSelected && item.Key.StartsWith("QQ", StringComparison.OrdinalIgnoreCase)).ToList() is { Count: > 0 } &&
             IsAnyProcessRunning("QQ", "QQScLauncher", "TIM") &&
             ConfirmAppRunningRequest is not null &&
             !ConfirmAppRunningRequest("QQ / TIM"))
