@@ -2136,8 +2136,8 @@ public sealed class MainViewModel : INotifyPropertyChanged
                 ScanLargeFiles(items, Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.Windows), "Logs"));
                 ScanLargeFiles(items, Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.Windows), "SoftwareDistribution", "Download"));
                 ScanLargeFiles(items, Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.UserProfile), "Downloads"));
-                ScanLargeFiles(items, Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.DesktopDirectory)));
-                ScanLargeFiles(items, Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.MyDocuments)));
+                ScanLargeFiles(items, Environment.GetFolderPath(Environment.SpecialFolder.DesktopDirectory));
+                ScanLargeFiles(items, Environment.GetFolderPath(Environment.SpecialFolder.MyDocuments));
                 AddProtectedSystemFile(items, @"C:\pagefile.sys");
                 AddProtectedSystemFile(items, @"C:\hiberfil.sys");
                 AddProtectedSystemFile(items, @"C:\swapfile.sys");
