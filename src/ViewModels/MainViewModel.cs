@@ -849,13 +849,13 @@ public sealed class MainViewModel : INotifyPropertyChanged
         var privacyCount = CleanItems.Where(item => item.Key is "EdgeCache" or "ChromeCache" or "BrowserHistoryCookies").Sum(item => item.FileCount);
         var largeFileBytes = LargeFileItems.Sum(item => item.SizeBytes);
         var chatBytes = CleanItems.Where(item => item.Key.StartsWith("WeChat", StringComparison.OrdinalIgnoreCase) || item.Key.StartsWith("QQ", StringComparison.OrdinalIgnoreCase)).Sum(item => item.EstimatedSizeBytes);
-        var downloadCount = EstimateCategoryBytes("DownloadPackages");
+        var downloadBytes = EstimateCategoryBytes("DownloadPackages");
 
         UpdateSlimBadge("SystemClean", systemBytes, asCount: false, preferMb: false);
         UpdateSlimBadge("PrivacyClean", privacyCount, asCount: true, preferMb: false);
         UpdateSlimBadge("LargeFiles", largeFileBytes, asCount: false, preferMb: false);
         UpdateSlimBadge("ChatClean", chatBytes, asCount: false, preferMb: false);
-        UpdateSlimBadge("DownloadPackages", downloadCount, asCount: false, preferMb: false);
+        UpdateSlimBadge("DownloadPackages", downloadBytes, asCount: false, preferMb: false);
 
         // The Settings badge is passed 0 with emptyWhenZero, so it is always blank.
         UpdateNavigationBadge("Home", TotalCleanableBytes, asCount: false, preferMb: false);
@@ -863,7 +863,7 @@ public sealed class MainViewModel : INotifyPropertyChanged
         UpdateNavigationBadge("PrivacyClean", privacyCount, asCount: true, preferMb: false);
         UpdateNavigationBadge("LargeFiles", largeFileBytes, asCount: false, preferMb: false);
         UpdateNavigationBadge("ChatClean", chatBytes, asCount: false, preferMb: false);
-        UpdateNavigationBadge("DownloadPackages", downloadCount, asCount: false, preferMb: false);
+        UpdateNavigationBadge("DownloadPackages", downloadBytes, asCount: false, preferMb: false);
         UpdateNavigationBadge("CleanHistory", CleanHistoryRecords.Count, asCount: true, preferMb: false);
         UpdateNavigationBadge("Settings", 0, asCount: false, preferMb: false, emptyWhenZero: true);
     }
@@ -2012,7 +2012,7 @@ public sealed class MainViewModel : INotifyPropertyChanged
 
         // Process lookups run only when matching items are selected. Lookup errors count as "not
         // running".
-        if (CleanItems.Where(item => item.IsSelected && item.Key.StartsWith("WeChat", StringComparison.OrdinalIgnoreCase)).ToList() is { Count: > 0 } selectedWeChatItems &&
+        if (CleanItems.Where(item => item.IsSelected && item.Key.StartsWith("WeChat", StringComparison.OrdinalIgnoreCase)).ToList() is { Count: > 0 } &&
             IsAnyProcessRunning("WeChat", "Weixin", "WeChatAppEx") &&
             ConfirmAppRunningRequest is not null &&
             !ConfirmAppRunningRequest("微信"))
@@ -2021,7 +2021,7 @@ public sealed class MainViewModel : INotifyPropertyChanged
             return;
         }
 
-        if (CleanItems.Where(item => item.IsSelected && item.Key.StartsWith("QQ", StringComparison.OrdinalIgnoreCase)).ToList() is { Count: > 0 } selectedQQItems &&
+        if (CleanItems.Where(item => item.IsSelected && item.Key.StartsWith("QQ", StringComparison.OrdinalIgnoreCase)).ToList() is { Count: > 0 } &&
             IsAnyProcessRunning("QQ", "QQScLauncher", "TIM") &&
             ConfirmAppRunningRequest is not null &&
             !ConfirmAppRunningRequest("QQ / TIM"))
@@ -2136,8 +2136,8 @@ public sealed class MainViewModel : INotifyPropertyChanged
                 ScanLargeFiles(items, Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.Windows), "Logs"));
                 ScanLargeFiles(items, Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.Windows), "SoftwareDistribution", "Download"));
                 ScanLargeFiles(items, Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.UserProfile), "Downloads"));
-                ScanLargeFiles(items, Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.DesktopDirectory)));
-                ScanLargeFiles(items, Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.MyDocuments)));
+                ScanLargeFiles(items, Environment.GetFolderPath(Environment.SpecialFolder.DesktopDirectory));
+                ScanLargeFiles(items, Environment.GetFolderPath(Environment.SpecialFolder.MyDocuments));
                 AddProtectedSystemFile(items, @"C:\pagefile.sys");
                 AddProtectedSystemFile(items, @"C:\hiberfil.sys");
                 AddProtectedSystemFile(items, @"C:\swapfile.sys");
@@ -2547,12 +2547,12 @@ public sealed class MainViewModel : INotifyPropertyChanged
 
         if (!string.IsNullOrWhiteSpace(fileItem.CleanItemKey))
         {
-            var privacyItem = CleanItems.FirstOrDefault(item => item.Key == fileItem.CleanItemKey);
+            var cleanItem = CleanItems.FirstOrDefault(item => item.Key == fileItem.CleanItemKey);
             // Compared before assigning, so an already matching CleanItem raises no second round
             // of change events.
-            if (privacyItem is not null && privacyItem.IsSelected != fileItem.IsSelected)
+            if (cleanItem is not null && cleanItem.IsSelected != fileItem.IsSelected)
             {
-                privacyItem.IsSelected = fileItem.IsSelected;
+                cleanItem.IsSelected = fileItem.IsSelected;
             }
         }
 
