@@ -165,7 +165,7 @@ public sealed class CDiskSlimViewModel : INotifyPropertyChanged
     public string FooterSafetyText => "首页只默认选择低风险缓存；聊天文件、下载文件和大文件请到对应页面确认后处理。";
     public string LastScanText => _lastScanAt?.ToString("yyyy-MM-dd HH:mm") ?? "尚未扫描";
     public string LastResultText => _lastResultText;
-    public int FoundItemCount => Groups.Count;
+    public int FoundGroupCount => Groups.Count;
     private async Task ScanAsync()
     {
         // The scan command doubles as cancel: while a scan runs, invoking it again only signals
@@ -235,7 +235,7 @@ public sealed class CDiskSlimViewModel : INotifyPropertyChanged
             IsScanned = true;
             _lastScanAt = DateTime.Now;
             OnPropertyChanged(nameof(LastScanText));
-            StatusText = result.Success ? $"已发现 {FoundItemCount} 组，可清理项大小 {TotalFoundSizeText}" : "扫描已完成一部分，有些位置暂时无法访问。详细信息已记录到诊断日志。";
+            StatusText = result.Success ? $"已发现 {FoundGroupCount} 组，可清理项大小 {TotalFoundSizeText}" : "扫描已完成一部分，有些位置暂时无法访问。详细信息已记录到诊断日志。";
             UpdateNavigationBadge(TotalFoundSizeBytes);
         }
         catch (OperationCanceledException)
@@ -370,7 +370,7 @@ public sealed class CDiskSlimViewModel : INotifyPropertyChanged
         RefreshSelection();
         OnPropertyChanged(nameof(HasGroups));
         OnPropertyChanged(nameof(ShowEmptyState));
-        OnPropertyChanged(nameof(FoundItemCount));
+        OnPropertyChanged(nameof(FoundGroupCount));
     }
 
     private void HookGroup(CleanFileGroup group)
@@ -441,7 +441,7 @@ public sealed class CDiskSlimViewModel : INotifyPropertyChanged
         // The status line is rewritten only when idle after a scan, so progress and cleaning
         // messages are not overwritten by the selection summary.
         if (IsScanned && !IsScanning && !IsCleaning)
-            StatusText = SelectedCount > 0 ? $"已选择 {SelectedCount} 项，文件大小 {SelectedSizeText}" : $"已发现 {FoundItemCount} 组，可清理项大小 {TotalFoundSizeText}";
+            StatusText = SelectedCount > 0 ? $"已选择 {SelectedCount} 项，文件大小 {SelectedSizeText}" : $"已发现 {FoundGroupCount} 组，可清理项大小 {TotalFoundSizeText}";
         RaiseState();
     }
 
