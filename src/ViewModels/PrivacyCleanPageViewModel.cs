@@ -208,8 +208,8 @@ public sealed class PrivacyCleanPageViewModel : INotifyPropertyChanged
             // cancels the whole clean.
             foreach (var app in selectedItems.Select(item => item.SourceApp).Distinct(StringComparer.OrdinalIgnoreCase))
             {
-                if (BrowserProfileCatalog.ProcessNames.TryGetValue(app, out var process) &&
-                    IsBrowserRunning(process) &&
+                if (BrowserProfileCatalog.ProcessNames.TryGetValue(app, out var processName) &&
+                    IsBrowserRunning(processName) &&
                     !ConfirmAppRunningRequest(app))
                 {
                     StatusText = "已取消清理";
