@@ -210,7 +210,7 @@ public sealed class ChatCleanPageViewModel : INotifyPropertyChanged
         {
             IsScanning = false;
             // ScanButtonText depends on PageStatus but is raised only here, after the first scan
-            // leaves Idle.
+            // leaves NotScanned.
             OnPropertyChanged(nameof(ScanButtonText));
         }
     }
