@@ -1,5 +1,3 @@
-using System.Security.Principal;
-
 namespace CPanCleaner.Models;
 
 /// <summary>

@@ -1,7 +1,4 @@
-using System.Security.Cryptography;
-using System.Collections.Concurrent;
 using System.Collections.ObjectModel;
-using System.Runtime.CompilerServices;
 using CPanCleaner.Services;
 
 namespace CPanCleaner.Models;

@@ -1,6 +1,3 @@
-using System.Security.Cryptography;
-using System.Collections.Concurrent;
-
 namespace CPanCleaner.Models;
 
 /// <summary>
