@@ -2,7 +2,7 @@ using System;
 using System.IO;
 using System.Windows;
 using System.Windows.Controls;
-using FolderBrowserDialog = Microsoft.Win32.OpenFolderDialog;
+using Microsoft.Win32;
 
 namespace CPanCleaner.Views;
 
@@ -21,7 +21,7 @@ public partial class AppDataMigrationView : System.Windows.Controls.UserControl
             return;
         }
 
-        var dialog = new FolderBrowserDialog
+        var dialog = new OpenFolderDialog
         {
             Title = "选择 C 盘上的应用缓存或独立数据子目录",
             InitialDirectory = Environment.GetFolderPath(Environment.SpecialFolder.UserProfile)
@@ -39,7 +39,7 @@ public partial class AppDataMigrationView : System.Windows.Controls.UserControl
             return;
         }
 
-        var dialog = new FolderBrowserDialog
+        var dialog = new OpenFolderDialog
         {
             Title = "选择其他卷上的目标文件夹"
         };
