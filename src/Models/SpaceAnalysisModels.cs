@@ -4,9 +4,6 @@ namespace CPanCleaner.Models;
 
 public sealed class SpaceAnalysisOptions
 {
-    /// <summary>
-    /// The doubled backslash yields the literal C:\ drive root.
-    /// </summary>
     public string RootPath { get; set; } = "C:\\";
 
     public bool IncludeSystemProtectedRoots { get; set; } = false;
@@ -20,8 +17,7 @@ public sealed class SpaceAnalysisOptions
     public int MaxTopFiles { get; set; } = 100;
 
     /// <summary>
-    /// Default is 100 MiB: 100 × 1024 × 1024 = 104,857,600 bytes, computed as long because of the L
-    /// suffix.
+    /// Default is 100 MiB.
     /// </summary>
     public long MinInterestingFileBytes { get; set; } = 100L * 1024 * 1024;
 }
