@@ -89,45 +89,45 @@ public partial class MainWindow : Window
         await _viewModel.RescanCommand.ExecuteAsync(null);
     }
 
-    private bool ConfirmDeepClean(System.Collections.Generic.IReadOnlyList<Models.CleanItem> highRiskItems)
+    private bool ConfirmDeepClean(IReadOnlyList<CleanItem> highRiskItems)
     {
         // ShowDialog returns null when the window is closed without a result, so comparing with
         // true treats that as a refusal.
         return new DeepCleanConfirmWindow(highRiskItems) { Owner = this }.ShowDialog() == true;
     }
 
-    private bool ConfirmPrivacyClean(System.Collections.Generic.IReadOnlyList<Models.CleanItem> privacyItems)
+    private bool ConfirmPrivacyClean(IReadOnlyList<CleanItem> privacyItems)
     {
-        return System.Windows.MessageBox.Show(
+        return MessageBox.Show(
             this,
             "清理后可能需要重新登录网站，或删除本机聊天文件记录。请确认已备份重要内容，并了解相关风险。",
             "隐私清理确认",
-            System.Windows.MessageBoxButton.OKCancel,
-            System.Windows.MessageBoxImage.Warning
-        ) == System.Windows.MessageBoxResult.OK;
+            MessageBoxButton.OKCancel,
+            MessageBoxImage.Warning
+        ) == MessageBoxResult.OK;
     }
 
-    private bool ConfirmLargeFileClean(System.Collections.Generic.IReadOnlyList<CPanCleaner.Models.LargeFileItem> items)
+    private bool ConfirmLargeFileClean(IReadOnlyList<LargeFileItem> items)
     {
-        return System.Windows.MessageBox.Show(
+        return MessageBox.Show(
             this,
             "将处理所选用户文件或下载目录文件。删除或转移前，请再次确认这些文件不再需要。",
             "大文件处理确认",
-            System.Windows.MessageBoxButton.OKCancel,
-            System.Windows.MessageBoxImage.Warning
-        ) == System.Windows.MessageBoxResult.OK;
+            MessageBoxButton.OKCancel,
+            MessageBoxImage.Warning
+        ) == MessageBoxResult.OK;
     }
 
     private bool ConfirmAppRunning(string appDisplayName)
     {
         var message = appDisplayName + " 似乎仍在运行。继续清理前建议先关闭软件，否则可能导致部分文件无法处理。";
-        return System.Windows.MessageBox.Show(
+        return MessageBox.Show(
             this,
             message,
             appDisplayName + " 运行提醒",
-            System.Windows.MessageBoxButton.OKCancel,
-            System.Windows.MessageBoxImage.Warning
-        ) == System.Windows.MessageBoxResult.OK;
+            MessageBoxButton.OKCancel,
+            MessageBoxImage.Warning
+        ) == MessageBoxResult.OK;
     }
 
     private bool ConfirmCleanFileItems(IReadOnlyList<CleanFileItem> items)

@@ -49,9 +49,9 @@ public sealed class AppDataMigrationViewModel : INotifyPropertyChanged
     public event PropertyChangedEventHandler PropertyChanged;
 
     // 由主界面注入确认方式，避免 ViewModel 依赖具体弹窗实现。
-    public System.Func<string, bool> ConfirmActionRequest { get; set; }
+    public Func<string, bool> ConfirmActionRequest { get; set; }
     // 由主界面注入 VIP 检查，避免 Service 依赖界面会话。
-    public System.Func<System.Threading.Tasks.Task<bool>> RequireVipRequest { get; set; }
+    public Func<Task<bool>> RequireVipRequest { get; set; }
 
     public ObservableCollection<AppDataMigrationApp> Apps { get; }
     public RelayCommand MoveCommand { get; }
@@ -122,13 +122,13 @@ public sealed class AppDataMigrationViewModel : INotifyPropertyChanged
             StatusText = string.Empty;
             RefreshState();
         }
-        catch (System.Exception ex)
+        catch (Exception ex)
         {
             SetDirectoryError(ex);
         }
     }
 
-    private System.Threading.Tasks.Task MoveAsync()
+    private Task MoveAsync()
     {
         // Captured before awaiting, because DestinationFolder stays editable while busy. After
         // Trim it is non-empty, since CanExecute rejects whitespace.
@@ -142,7 +142,7 @@ public sealed class AppDataMigrationViewModel : INotifyPropertyChanged
     }
 
     // 大目录稍长，统计放后台线程；无授权、无报告，只读盘面。
-    private async System.Threading.Tasks.Task MeasureAsync()
+    private async Task MeasureAsync()
     {
         if (!IsReady) return;
         // The key is read on the UI thread before the background measurement starts.
@@ -151,24 +151,24 @@ public sealed class AppDataMigrationViewModel : INotifyPropertyChanged
         StatusText = "正在统计目录内的文件…";
         try
         {
-            var size = await System.Threading.Tasks.Task.Run(() => _migration.MeasureDirectory(key));
+            var size = await Task.Run(() => _migration.MeasureDirectory(key));
             StatusText = $"共 {size.FileCount:N0} 个文件，文件大小合计 {DiskScannerService.FormatSize(size.Bytes)}。";
         }
-        catch (System.Exception ex)
+        catch (Exception ex)
         {
             SetDirectoryError(ex);
         }
         finally { IsBusy = false; }
     }
 
-    private async System.Threading.Tasks.Task DiscoverAsync()
+    private async Task DiscoverAsync()
     {
         if (!IsReady) return;
         IsBusy = true;
         StatusText = "正在按第三方软件规则查找本机缓存目录…";
         try
         {
-            var found = await System.Threading.Tasks.Task.Run(() => _migration.DiscoverCaches());
+            var found = await Task.Run(() => _migration.DiscoverCaches());
             // Inserting in reverse at index 0 keeps the found order. For example, A,B,C is
             // inserted as C, then B, then A, and the list starts A,B,C.
             foreach (var app in found.Reverse()) Apps.Insert(0, app);
@@ -176,14 +176,14 @@ public sealed class AppDataMigrationViewModel : INotifyPropertyChanged
                 ? "本次未发现可新增的缓存目录。"
                 : $"已在列表顶部添加 {found.Count} 个本机缓存目录。";
         }
-        catch (System.Exception ex)
+        catch (Exception ex)
         {
             SetDirectoryError(ex);
         }
         finally { IsBusy = false; }
     }
 
-    private System.Threading.Tasks.Task RestoreAsync()
+    private Task RestoreAsync()
     {
         var app = SelectedApp;
         return RunAsync(
@@ -192,7 +192,7 @@ public sealed class AppDataMigrationViewModel : INotifyPropertyChanged
             () => _migration.Restore(app.Key));
     }
 
-    private System.Threading.Tasks.Task RecoverAsync()
+    private Task RecoverAsync()
     {
         var app = SelectedApp;
         return RunAsync(
@@ -201,14 +201,14 @@ public sealed class AppDataMigrationViewModel : INotifyPropertyChanged
             () => _migration.Recover(app.Key));
     }
 
-    private void SetDirectoryError(System.Exception ex)
+    private void SetDirectoryError(Exception ex)
     {
         _log.Warn($"目录搬家操作失败: {ex}");
         StatusText = UserFacingMessage.FromException(ex, "暂时无法处理此文件夹，详细信息已记录到诊断日志。");
     }
 
-    private async System.Threading.Tasks.Task RunAsync(
-        string confirmation, System.Func<AppDataMigrationResult> operation, bool requireVip = false)
+    private async Task RunAsync(
+        string confirmation, Func<AppDataMigrationResult> operation, bool requireVip = false)
     {
         // Checked again because Execute can still arrive after CanExecute has gone false.
         if (!IsReady) return;
@@ -228,7 +228,7 @@ public sealed class AppDataMigrationViewModel : INotifyPropertyChanged
             // action is cancelled.
             if (ConfirmActionRequest?.Invoke(confirmation) != true) return;
             StatusText = "正在处理目录并校验文件，请等待操作完成。";
-            var result = await System.Threading.Tasks.Task.Run(operation);
+            var result = await Task.Run(operation);
             // A null change adds no line. A negative change shows a minus sign with the absolute
             // size, so −1048576 is shown as "−" plus FormatSize(1048576).
             var driveMessage = result.SourceFreeChange is long change
@@ -238,7 +238,7 @@ public sealed class AppDataMigrationViewModel : INotifyPropertyChanged
             StatusText = result.Message + driveMessage;
             _log.Info(result.Message);
         }
-        catch (System.Exception ex)
+        catch (Exception ex)
         {
             SetDirectoryError(ex);
         }
@@ -274,7 +274,7 @@ public sealed class AppDataMigrationViewModel : INotifyPropertyChanged
     /// </summary>
     private bool SetField<T>(ref T field, T value, [CallerMemberName] string property = null)
     {
-        if (System.Collections.Generic.EqualityComparer<T>.Default.Equals(field, value))
+        if (EqualityComparer<T>.Default.Equals(field, value))
             return false;
         field = value;
         OnPropertyChanged(property);

@@ -312,7 +312,7 @@ public sealed class CDiskSlimViewModel : INotifyPropertyChanged
             });
 
             // The result dialog is shown through the application dispatcher.
-            await Application.Current.Dispatcher.InvokeAsync(() => System.Windows.MessageBox.Show(_lastResultText, "C盘瘦身", MessageBoxButton.OK, MessageBoxImage.Information));
+            await Application.Current.Dispatcher.InvokeAsync(() => MessageBox.Show(_lastResultText, "C盘瘦身", MessageBoxButton.OK, MessageBoxImage.Information));
             StatusText = _lastResultText;
             // The clean is over, so the rescan is allowed (CanScan is false while cleaning).
             IsCleaning = false;
@@ -353,7 +353,7 @@ public sealed class CDiskSlimViewModel : INotifyPropertyChanged
         {
             _log.Warn("打开位置失败: " + ex.Message);
             _log.Warn($"无法打开位置: {ex}");
-            System.Windows.MessageBox.Show("无法打开这个位置，请检查文件或文件夹是否仍然存在。", "C盘瘦身", MessageBoxButton.OK, MessageBoxImage.Information);
+            MessageBox.Show("无法打开这个位置，请检查文件或文件夹是否仍然存在。", "C盘瘦身", MessageBoxButton.OK, MessageBoxImage.Information);
         }
     }
 

@@ -231,7 +231,7 @@ public sealed class SpaceAnalysisViewModel : INotifyPropertyChanged
     /// Recomputed on every read; the minimum-size threshold comes from the selected label, so an
     /// unknown label falls back to 100 MB rather than failing.
     /// </summary>
-    public System.Collections.Generic.IEnumerable<SpaceAnalysisItem> FilteredTopDirectories =>
+    public IEnumerable<SpaceAnalysisItem> FilteredTopDirectories =>
         TopDirectories
             .Where(MatchesLocationFilter)
             .Where(item => item.SizeBytes >= ParseSizeFilter(SelectedMinimumDirectorySize))
@@ -241,7 +241,7 @@ public sealed class SpaceAnalysisViewModel : INotifyPropertyChanged
     /// "全部" skips the type check; any other value must equal the candidate's Category string
     /// exactly, so the filter labels and the scanner's category names have to stay in sync.
     /// </summary>
-    public System.Collections.Generic.IEnumerable<SpaceFileCandidate> FilteredTopFiles =>
+    public IEnumerable<SpaceFileCandidate> FilteredTopFiles =>
         TopFiles
             .Where(item => SelectedFileType == "全部" || item.Category == SelectedFileType)
             .Where(MatchesLocationFilter)
@@ -485,7 +485,7 @@ public sealed class SpaceAnalysisViewModel : INotifyPropertyChanged
     /// Clear-then-add keeps the same collection instance the view is bound to, at the cost of one
     /// change notification per item.
     /// </summary>
-    private static void Replace<T>(ObservableCollection<T> target, System.Collections.Generic.IEnumerable<T> items)
+    private static void Replace<T>(ObservableCollection<T> target, IEnumerable<T> items)
     {
         target.Clear();
         foreach (var item in items)

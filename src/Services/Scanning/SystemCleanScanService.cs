@@ -89,8 +89,8 @@ namespace CPanCleaner.Services.Scanning
             IProgress<ScanProgressInfo> progress, List<string> warnings, CancellationToken token,
             IEnumerable<CleanFileGroup> earlierGroups)
         {
-            string localAppData = System.Environment.GetFolderPath(System.Environment.SpecialFolder.LocalApplicationData);
-            string roamingAppData = System.Environment.GetFolderPath(System.Environment.SpecialFolder.ApplicationData);
+            string localAppData = Environment.GetFolderPath(Environment.SpecialFolder.LocalApplicationData);
+            string roamingAppData = Environment.GetFolderPath(Environment.SpecialFolder.ApplicationData);
             // LocalLow is built from the scan context's profile path, while the other two come
             // from the running process's folders.
             Dictionary<string, string> roots = new() { ["Local"] = localAppData, ["Roaming"] = roamingAppData, ["LocalLow"] = Path.Combine(context.CurrentUserProfilePath, "AppData", "LocalLow") };
@@ -242,9 +242,9 @@ namespace CPanCleaner.Services.Scanning
         {
             List<string> warnings = [];
             List<CleanFileGroup> groups = [];
-            string windowsPath = System.Environment.GetFolderPath(System.Environment.SpecialFolder.Windows);
-            string localAppData = System.Environment.GetFolderPath(System.Environment.SpecialFolder.LocalApplicationData);
-            string programData = System.Environment.GetFolderPath(System.Environment.SpecialFolder.CommonApplicationData);
+            string windowsPath = Environment.GetFolderPath(Environment.SpecialFolder.Windows);
+            string localAppData = Environment.GetFolderPath(Environment.SpecialFolder.LocalApplicationData);
+            string programData = Environment.GetFolderPath(Environment.SpecialFolder.CommonApplicationData);
             string tempPath = Path.GetTempPath();
 
             progress.Report(new ScanProgressInfo { CurrentMessage = "正在扫描系统清理项目..." });
@@ -265,7 +265,7 @@ namespace CPanCleaner.Services.Scanning
             groups.Add(await ScanDirectoryGroupAsync("Defender 扫描历史", "系统清理", [Path.Combine(programData, "Microsoft", "Windows Defender", "Scans", "History", "Service")], "安全扫描历史", CleanRiskLevel.Low, "仅清理 Defender 历史记录，不影响防护能力；可能需要管理员权限。", SuggestCheck, false, true, progress, context, warnings, cancellationToken));
 
             // 扫描第三方软件缓存
-            string roamingAppData = System.Environment.GetFolderPath(System.Environment.SpecialFolder.ApplicationData);
+            string roamingAppData = Environment.GetFolderPath(Environment.SpecialFolder.ApplicationData);
             // Path resolution touches the disk, so it runs off the calling thread, and rules that
             // resolve to no path are dropped before scanning.
             List<(ThirdPartyCacheRule Rule, IReadOnlyList<string> Paths)> thirdPartyCaches = await Task.Run(() => ThirdPartyCacheCatalog.Rules
@@ -437,7 +437,7 @@ namespace CPanCleaner.Services.Scanning
         private static bool IsProtectedWindowsPath(string path)
         {
             string normalized = FileSafetyHelper.NormalizePath(path);
-            string windows = System.Environment.GetFolderPath(System.Environment.SpecialFolder.Windows);
+            string windows = Environment.GetFolderPath(Environment.SpecialFolder.Windows);
             return FileSafetyHelper.IsWithin(normalized, Path.Combine(windows, "System32")) ||
                    FileSafetyHelper.IsWithin(normalized, Path.Combine(windows, "WinSxS")) ||
                    FileSafetyHelper.IsWithin(normalized, Path.Combine(windows, "Installer"));
